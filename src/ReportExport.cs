@@ -1,0 +1,24 @@
+using System;using System.IO;using System.IO.Compression;using System.Linq;using System.Text;using System.Xml;using System.Collections;using System.Collections.Generic;using System.Data;using System.Diagnostics;using System.Globalization;using System.Net;using System.Net.Http;using System.Net.NetworkInformation;using System.Net.Sockets;using System.Security;using System.Security.Cryptography;using System.Text.RegularExpressions;using System.Threading.Tasks;using System.Web.Script.Serialization;using System.Windows;using System.Windows.Controls;using System.Windows.Controls.Primitives;using System.Windows.Documents;using System.Windows.Media;using System.Windows.Threading;using Microsoft.Win32;using Velopack;
+namespace ZalmeRia{public static class ReportExport{static void Entry(ZipArchive zip,string path,string xml){using(StreamWriter w=new StreamWriter(zip.CreateEntry(path).Open(),new UTF8Encoding(false)))w.Write(xml);}
+/// <summary>
+/// The header row comes from the first row's keys. An empty list would leave no header, so it is
+/// refused.
+/// </summary>
+public static void Excel(string path,List<Row> rows){if(rows.Count==0)throw new Exception("Нет данных для экспорта.");using(ZipArchive zip=ZipFile.Open(path,ZipArchiveMode.Create)){
+Entry(zip,"[Content_Types].xml","<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>");
+Entry(zip,"_rels/.rels","<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
+Entry(zip,"xl/workbook.xml","<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"Отчёт\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
+Entry(zip,"xl/_rels/workbook.xml.rels","<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
+// Writing through XmlWriter escapes &, < and > in user text.
+using(XmlWriter x=XmlWriter.Create(zip.CreateEntry("xl/worksheets/sheet1.xml").Open(),new XmlWriterSettings{Encoding=new UTF8Encoding(false),CloseOutput=true})){x.WriteStartElement("worksheet","http://schemas.openxmlformats.org/spreadsheetml/2006/main");x.WriteStartElement("sheetData","http://schemas.openxmlformats.org/spreadsheetml/2006/main");
+string[] keys=rows[0].Keys.ToArray();List<string[]>table=new List<string[]>{keys};table.AddRange(rows.Select(r=>keys.Select(k=>r.S(k)).ToArray()));
+// Every cell is an inline string, so text such as "=1+1" is stored as text, not as a formula.
+// Characters that XML does not allow are removed, because XmlWriter would throw on them.
+foreach(string[] row in table){x.WriteStartElement("row","http://schemas.openxmlformats.org/spreadsheetml/2006/main");foreach(string v in row){x.WriteStartElement("c","http://schemas.openxmlformats.org/spreadsheetml/2006/main");x.WriteAttributeString("t","inlineStr");x.WriteStartElement("is","http://schemas.openxmlformats.org/spreadsheetml/2006/main");x.WriteStartElement("t","http://schemas.openxmlformats.org/spreadsheetml/2006/main");x.WriteAttributeString("xml","space",null,"preserve");x.WriteString(new string((v??"").Where(c=>XmlConvert.IsXmlChar(c)).ToArray()));x.WriteEndElement();x.WriteEndElement();x.WriteEndElement();}x.WriteEndElement();}
+x.WriteEndElement();x.WriteEndElement();}}}
+/// <summary>
+/// Writes "=1+1" and XML special characters, then checks that no &lt;f&gt; element exists and the
+/// text reads back unchanged.
+/// </summary>
+public static void Test(List<string>log){string path=Path.Combine(Path.GetTempPath(),Guid.NewGuid()+".xlsx");try{Excel(path,new List<Row>{new Row{{"Имя","=1+1"},{"Примечание","Клуб & <тест>"}}});using(ZipArchive z=ZipFile.OpenRead(path)){XmlDocument x=new XmlDocument();using(Stream s=z.GetEntry("xl/worksheets/sheet1.xml").Open())x.Load(s);if(x.GetElementsByTagName("f").Count!=0||!x.InnerText.Contains("=1+1")||!x.InnerText.Contains("Клуб & <тест>"))throw new Exception("Unsafe Excel export");}log.Add("PASS: Excel exports literal user text, Cyrillic and XML without formulas");}finally{if(File.Exists(path))File.Delete(path);}}
+}}
