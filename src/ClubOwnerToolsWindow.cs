@@ -154,4 +154,20 @@ namespace ZalmeRia
             status.Text = "Права сохранены. Сотруднику нужно обновить страницу или повторно войти в программу.";
         }
     }
+
+    // RPC payloads of the owner tools, serialized by JavaScriptSerializer with the p_ names of the
+    // server function's parameters.
+    public sealed class EmptyRequest { }
+
+    public sealed class BranchOverviewRequest
+    {
+        public string p_from, p_to;
+        public BranchOverviewRequest(string from, string to) { p_from = from; p_to = to; }
+    }
+
+    public sealed class SetStaffRoleRequest
+    {
+        public string p_user_id, p_role;
+        public SetStaffRoleRequest(string user, string role) { p_user_id = user; p_role = role; }
+    }
 }

@@ -79,9 +79,9 @@ public partial class MainWindow : Window {
             if (page == "Зал" || page == "Отчёты") Capture(Path.Combine(directory, page == "Зал" ? "test-hall.png" : "test-report.png"));
         }
         Action[] forms = {
-            () => Place(1), () => Tariff(1), () => Product(1), () => UserForm(1), () => Start(1, 0),
+            () => Place(1), () => Tariff(1), () => Product(1), () => UserForm(1), () => StartSession(1, 0),
             () => SessionView(sid), () => AddProduct(sid), () => Checkout(sid, 0, 0), () => Receipt(1),
-            () => NetworkSettings(1), () => ChangePasswordDialog(), () => CabinAudioSettings(1),
+            () => NetworkSettings(1), () => ChangePasswordDialog(), () => CabinSound(1),
             () => new CustomerWindow(this, CustomersStore(), false).ShowDialog(),
             () => CustomerCloudTests.ShowBenefits(this, false, false),
             () => CustomerCloudTests.ShowBenefits(this, true, false),
@@ -95,14 +95,14 @@ public partial class MainWindow : Window {
                     if (owned.IsVisible)
                     {
                         owned.UpdateLayout();
-                        if (owned.Title == "Кухня и ингредиенты" || owned.Title == "Турниры" || owned.Title == "Бонусы и абонементы" || owned.Title == "Клиенты" || owned.Title == "Звук в кабинке" || owned.Title == "Мой пароль" || owned.Title.Contains("Подключение PS") || owned.Title.StartsWith("Чек #"))
+                        if (owned.Title == "Кухня и ингредиенты" || owned.Title == "Турниры" || owned.Title == "Бонусы и абонементы" || owned.Title == "Клиенты" || owned.Title.StartsWith("Звук для кабинки") || owned.Title == "Мой пароль" || owned.Title.Contains("Подключение PS") || owned.Title.StartsWith("Чек #"))
                         {
                             var host = (FrameworkElement)owned;
                             var bitmap = new RenderTargetBitmap((int)host.ActualWidth, (int)host.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                             bitmap.Render(host);
                             var encoder = new PngBitmapEncoder();
                             encoder.Frames.Add(BitmapFrame.Create(bitmap));
-                            using (var file = File.Create(Path.Combine(directory, owned.Title == "Кухня и ингредиенты" ? "kitchen.png" : owned.Title == "Турниры" ? "tournaments.png" : owned.Title == "Бонусы и абонементы" ? "benefits.png" : owned.Title == "Клиенты" ? "customers.png" : owned.Title == "Звук в кабинке" ? "cabin-audio.png" : owned.Title == "Мой пароль" ? "password-change.png" : owned.Title.StartsWith("Чек #") ? "receipt.png" : "console-network-settings.png")))
+                            using (var file = File.Create(Path.Combine(directory, owned.Title == "Кухня и ингредиенты" ? "kitchen.png" : owned.Title == "Турниры" ? "tournaments.png" : owned.Title == "Бонусы и абонементы" ? "benefits.png" : owned.Title == "Клиенты" ? "customers.png" : owned.Title.StartsWith("Звук для кабинки") ? "cabin-audio.png" : owned.Title == "Мой пароль" ? "password-change.png" : owned.Title.StartsWith("Чек #") ? "receipt.png" : "console-network-settings.png")))
                                 encoder.Save(file);
                         }
                         owned.Close();
@@ -137,33 +137,21 @@ public partial class MainWindow : Window {
         MinHeight = 640;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        timer.Tick += (sender, args) => Tick();
+        timer.Tick += ClockTick;
         timer.Start();
         if (S.User != null) Shell(); else LoginScreen();
 
         // Re-read appearance from cache/cloud without restarting the app.
         appearanceTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-        appearanceTimer.Tick += async (sender, args) =>
-        {
-            AppearanceCloud.Scope(Program.Cloud != null && Program.Cloud.AccountMode &&
-                !string.IsNullOrEmpty(Program.Cloud.State.RefreshToken) ? Program.Cloud.State.UserId : "");
-            var fresh = await Task.Run(AppearanceCloud.Load);
-            if (!UI.ReplaceCurrent(fresh)) return;
-            RefreshAppearanceWindows();
-            ApplyFonts(Content as DependencyObject, true);
-            var page = this.page;
-            this.page = "__theme_refresh__";
-            Refresh();
-            this.page = page;
-        };
+        appearanceTimer.Tick += AppearanceTimerTick;
         appearanceTimer.Start();
-        Closed += (sender, args) => appearanceTimer.Stop();
+        Closed += StopAppearanceTimer;
         if (Program.Cloud != null)
         {
             cloudTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
-            cloudTimer.Tick += (sender, args) => PollCloud();
+            cloudTimer.Tick += CloudTimerTick;
             cloudTimer.Start();
-            Closed += (sender, args) => cloudTimer.Stop();
+            Closed += StopCloudTimer;
         }
     }
 

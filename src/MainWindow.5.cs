@@ -59,7 +59,7 @@ if(cloud==null||!cloud.AccountMode||String.IsNullOrEmpty(cloud.State.RefreshToke
 appearanceLoading=true;
 try{if(await AppearanceCloud.Load(cloud)&&S.User!=null)Shell();}catch{}finally{appearanceLoading=false;}}
 void StopAppearanceTimer(object sender,EventArgs e){appearanceTimer.Stop();}
-void CloudTimerTick(object sender,EventArgs e){PollCloud();}
+void CloudTimerTick(object sender,EventArgs e){InitCloud();}
 void StopCloudTimer(object sender,EventArgs e){cloudTimer.Stop();}
 async void ApplyAppearance(){
 var cloud=Program.Cloud;

@@ -13,7 +13,7 @@ public partial class MainWindow : Window
 {
     async void InitCloud()
     {
-        await RefreshAppearance();
+        AppearanceTimerTick(this, EventArgs.Empty);
         // The cloudBusy check keeps this from overlapping another refresh or a CloudRun action.
         if (Program.Cloud != null && !cloudBusy)
         {
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
                 // Синхронизация работает независимо от входа. Сетевой опрос уходит
                 // в фон, чтобы запись в локальную базу не строилась на ещё живом DataReader.
                 if (S.Sync != null)
-                    await Task.Run(() => S.Sync.Pull());
+                    await Task.Run(() => S.Sync.SyncNow());
                 // The owner's backup uploads only when the last one is over thirty minutes old.
                 if (S.User != null && S.User.S("role") == "owner" && DateTime.UtcNow - Program.Cloud.State.LastBackup > TimeSpan.FromMinutes(30))
                     await Program.Cloud.Upload(S.Db);

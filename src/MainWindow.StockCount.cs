@@ -9,6 +9,9 @@ namespace ZalmeRia;
 
 public partial class MainWindow
 {
+    // The stock count form that CountWindow opens and Run fills.
+    Form f; StackPanel panel; TextBlock msg; string club; bool busy;
+
     // Остатки: current, history, start, count, confirm.
     async Task Run(string action, string sheet, string item, decimal? amount, string seen)
     {

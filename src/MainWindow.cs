@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 
 namespace ZalmeRia {
 public partial class MainWindow : Window {
- bool appearanceLoading; string statusFilter="";
+ bool appearanceLoading; string statusFilter="all";
  string hallSignature=""; Dictionary<long,TextBlock> amounts=new Dictionary<long,TextBlock>(); bool sleepBusy; DispatcherTimer cloudTimer; DispatcherTimer appearanceTimer; bool cloudBusy;
  ClubService S; StackPanel body; TextBlock notice; string page="Зал"; DispatcherTimer timer; Dictionary<long,TextBlock> clocks=new Dictionary<long,TextBlock>(); Dictionary<long,Border> cards=new Dictionary<long,Border>(); HashSet<string> notified=new HashSet<string>(); DateTime reportStart,reportEnd;
  void SwitchStaff(){
@@ -25,7 +25,6 @@ public partial class MainWindow : Window {
  void AccountScreen(){clocks.Clear();cards.Clear();notice=null;var p=new StackPanel{Width=420,VerticalAlignment=VerticalAlignment.Center,HorizontalAlignment=HorizontalAlignment.Center};var root=new Grid();root.Children.Add(p);Content=root;
   p.Children.Add(UI.Text("Войти в свой клуб",29,"#FFFFFF")); p.Children.Add(UI.Button("Войти по email и паролю",()=>{var w=new AccountLoginWindow(Program.Cloud,false);if(w.ShowDialog()==true){S.UseCloudAccount(Program.Cloud);page="Зал";Shell();}},true));
  }
- async Task RefreshAppearance(){try{object banner=await Task.Run(()=>Program.Cloud.Appearance());if(cloudBusy)return;AppearancePrefs.Load(banner as Dictionary<string,object>);ApplyAppearance(this as Window);Content=BuildRoot();if(Program.PageCommand!="new")HighlightNavigation();}catch{}}
  void HighlightNavigation(){
   if(!(Content is DockPanel r))return;var content=r.Children.OfType<ScrollViewer>().FirstOrDefault();if(content==null)return;
   var body=content.Content as StackPanel;if(body==null)return;
@@ -40,31 +39,13 @@ public partial class MainWindow : Window {
   Dispatcher.BeginInvoke(new Action(()=>{
    if(!ReferenceEquals(Content,root))return;
    root.Background=AppearancePrefs.Canvas();
-   RefreshAppearance();
+   AppearanceTimerTick(this,EventArgs.Empty);
    var nav=root.Children.OfType<DockPanel>().FirstOrDefault();if(nav==null)return;
    var bottom=nav.Children.OfType<DockPanel>().FirstOrDefault();if(bottom==null)return;
    if(bottom.Children.OfType<Button>().Any(b=>string.Equals(b.Content as string,"Оформление",StringComparison.Ordinal)))return;
-   var appearance=UI.Button("Оформление",OpenAppearanceSettings,false);DockPanel.SetDock(appearance,Dock.Right);
+   var appearance=UI.Button("Оформление",ApplyAppearance,false);DockPanel.SetDock(appearance,Dock.Right);
    bottom.Children.Insert(Math.Max(0,bottom.Children.Count-1),appearance);
   }),DispatcherPriority.Loaded);
- }
- async void OpenAppearanceSettings(){
-  var restrict=S.Setting("restrict_corner_logo","0");var d=new Form(this,"Оформление и логотип");d.Width=760;
-  var live=UI.Text("Фон и акцент обновляются сразу. Загрузка толькоlogo выполняется на сайте accounts.gaming-lounge.example по email и паролю.",13,"#C9CEE0");live.Foreground=UI.B("#A7F3D0");d.Fields.Children.Add(live);
-  var bg=d.Input("Фон HEX",string.Format("#{0:X2}{1:X2}{2:X2}",AppearancePrefs.C.A,AppearancePrefs.C.B,AppearancePrefs.C.C));
-  var pri=d.Input("Акцент HEX",AppearancePrefs.Primary);
-  bg.TextChanged+=(s,e)=>{var c=AppearancePrefs.Rgb(bg.Text);if(c.HasValue){AppearancePrefs.C=c.Value;ApplyAppearance(this);var dock=Content as DockPanel;if(dock!=null)dock.Background=AppearancePrefs.Canvas();}};
-  pri.TextChanged+=(s,e)=>{var c=AppearancePrefs.Rgb(pri.Text);if(c.HasValue){AppearancePrefs.C=c.Value;ApplyAppearance(this);if(Program.PageCommand=="new")ShellPerformance.Sync(this,Program.NewSession!=null);else{var dock=Content as DockPanel;if(dock!=null)dock.Background=AppearancePrefs.Canvas();HighlightNavigation();}}};
-  string[] ids="classic,daylight,midnight,forest,sunset,graphite,jewel,coast,cocoa,nordic".Split(',');
-  var preset=d.Select("Пресет",Choices("SELECT id AS f1,name AS f2 FROM appearance_presets ORDER BY sort,name"),Array.IndexOf(ids,AppearancePrefs.Preset));
-  preset.SelectionChanged+=(s,e)=>{var id=ids[Form.Id(preset)];AppearancePrefs.ApplyPreset(id);bg.Text=string.Format("#{0:X2}{1:X2}{2:X2}",AppearancePrefs.C.A,AppearancePrefs.C.B,AppearancePrefs.C.C);pri.Text=AppearancePrefs.Primary;ApplyAppearance(this);if(Program.PageCommand=="new"){ApplyAppearance(Application.Current.MainWindow);ShellPerformance.Sync(this,Program.NewSession!=null);}else{var dock=Content as DockPanel;if(dock!=null)dock.Background=AppearancePrefs.Canvas();HighlightNavigation();}};
-  var size=new ComboBox();size.ItemsSource=new[]{"Маленький","Обычный","Крупный"};size.SelectedIndex=AppearancePrefs.Size;d.Fields.Children.Add(UI.Text("Размер текста",14,"#CED7E6"));d.Fields.Children.Add(size);
-  bool busy=false;
-  d.Fields.Children.Add(UI.Button("Повторить на сайте и проверить логотип",async()=>{if(busy)return;busy=true;try{await Program.Cloud.SyncClubProfileAsync();await RefreshAppearance();App.ApplyToolbarAppearance();MessageBox.Show(d,"Настройки повторно отправлены. Если у логотипа нет фона, выключите «Убрать фон на сайте» и загрузите его снова.");}catch(Exception ex){MessageBox.Show(d,ClubService.Detail(ex));}finally{busy=false;}},false));
-  d.Note("Повторная отправка не выполняет локального распознавания PNG. Если картинка сохранилась, но прозрачность не удалилась, отмените предварительное удаление фона и загрузите исходный PNG.");
-  var remove=d.Check("Убрать фон с PNG логотипа перед сохранением",restrict!="1");
-  d.Hook(()=>{AppearancePrefs.Mode=size.SelectedIndex==0?"compact":size.SelectedIndex==2?"large":"normal";S.SetSetting("restrict_corner_logo",remove.IsChecked==true?"0":"1");});
-  d.ShowDialog();
  }
  void RestartForBranch(){
   if(Program.Cloud==null||!Program.Cloud.AccountMode)return;
@@ -75,57 +56,23 @@ public partial class MainWindow : Window {
  }
  string AudioGet(long place,string key,string fallback){return S.Setting("audio:"+place+":"+key,fallback);}
  void AudioPut(long place,string key,string value){S.Db.Run("INSERT OR REPLACE INTO settings(key,value) VALUES("+Database.Q("audio:"+place+":"+key)+","+Database.Q(value)+")");}
- void CabinAudioSettings(long place){S.Owner();var f=new Form(this,"Звук в кабинке");
-  f.Note("Звук из отдельной колонки у игроков. Нужен Windows-приёмник с запущенным cabin-audio/receiver.py. Настраивайте только на одном компьютере администратора.");
-  var enabled=f.Check("Предупреждать об окончании времени",AudioGet(place,"enabled","0")=="1");
-  var host=f.Input("IP приёмника в этой кабинке",AudioGet(place,"host",""));var key=f.Password("Ключ приёмника");key.Password=AudioGet(place,"key","");
-  var minutes=f.Input("За сколько минут · 0 означает конец",AudioGet(place,"minutes","15,5,0"));
-  string oldSound=AudioGet(place,"sound","voice");
-  var mode=new ComboBox{ItemsSource=new[]{"Женский голос","Мужской голос","Своя запись WAV"},SelectedIndex=oldSound=="voice"?0:oldSound=="voice-male"?1:2};
-  f.Fields.Children.Add(UI.Text("Вариант озвучки",14,"#CED7E6"));f.Fields.Children.Add(mode);
-  var sound=f.Input("Имя WAV-файла (только для своей записи)",oldSound.EndsWith(".wav",StringComparison.OrdinalIgnoreCase)?oldSound:"");
-  Func<string> chosen=()=>mode.SelectedIndex==0?"voice":mode.SelectedIndex==1?"voice-male":sound.Text.Trim();
-  var volume=f.Input("Громкость голоса, 0–100 (WAV — громкость устройства)",AudioGet(place,"volume","70"));
-  f.Note("Выберите женский или мужской русский голос Windows на приёмнике. WAV воспроизводится с громкостью устройства. Открытое время и пауза не озвучиваются. Программа администратора должна работать.");
-  var result=UI.Text("Сначала проверьте, что звук слышен в нужной кабинке.",13,"#CED7E6");
-  f.Fields.Children.Add(result);bool busy=false;
-  f.Fields.Children.Add(UI.Button("Проверить звук в кабинке",async()=>{if(busy)return;busy=true;result.Text="Проверяю приёмник…";
-   try{var id=System.Guid.NewGuid().ToString();var catalog=TaskScheduler.FromCurrentSynchronizationContext();
-    await Task.Factory.StartNew(()=>CabinAudio.Send(host.Text.Trim(),key.Password,id,9001,0,chosen(),ClubService.Int(volume.Text.Trim(),0,100)),CancellationToken.None,TaskCreationOptions.None,catalog);
-    result.Text="Приёмник принял проверку в кабинке «"+S.Db.One("SELECT name FROM places WHERE id="+place).S("name")+"».";result.Foreground=UI.B("#A7F3D0");
-   }catch(Exception x){result.Text=ClubService.Detail(x);result.Foreground=UI.B("#FAB4B4");}finally{busy=false;}},false));
-  f.Submit("Сохранить",()=>{if(!HttpClientFactory.IsAddress(host.Text.Trim()))throw new InvalidOperationException("Введите IP-адрес приёмника");var key8=key.Password.Trim();if(key8.Length!=10||!key8.All(char.IsDigit))throw new InvalidOperationException("Ключ приёмника должен содержать 10 цифр (отображается в окне приёмника)");if(CabinAudio.Minutes(minutes.Text).Length==0)throw new InvalidOperationException("Укажите хотя бы одно предупреждение");int v=ClubService.Int(volume.Text,0,100);var sounds=CabinAudio.Sounds(AppDomain.CurrentDomain.BaseDirectory);if(sounds.Length==0)throw new InvalidOperationException("На этом компьютере нет ни одного WAV-файла. Установите его или используйте вариант Windows.");var pick=chosen();if(mode.SelectedIndex==2&&Array.IndexOf(sounds,pick)<0)throw new InvalidOperationException("На этом компьютере нет выбранного WAV-файла");
-   AudioPut(place,"enabled",enabled.IsChecked==true?"1":"0");AudioPut(place,"host",host.Text.Trim());AudioPut(place,"key",key.Password.Trim());AudioPut(place,"minutes",minutes.Text);AudioPut(place,"sound",pick);AudioPut(place,"volume",v.ToString());
-  });f.ShowDialog();
- }
  void TickCabinAudio(Row session){
   long place=session.N("place_id");if(AudioGet(place,"enabled","0")!="1")return;
   foreach(int m in CabinAudio.Minutes(AudioGet(place,"minutes","15,5,0"))){if(!CabinAudio.Due(session,m,ClubService.Now))continue;
    string reservation="audio-event:"+session.N("id")+":"+session.N("ends")+":"+m;if(S.Setting(reservation,"")!="")continue;
    S.Db.Run("INSERT OR REPLACE INTO settings(key,value) VALUES("+Database.Q(reservation)+",'attempted')");
-   SendCabinAudio(place,m,Guid.NewGuid().ToString());
+   Notify(place,m,Guid.NewGuid().ToString());
   }
  }
- async void SendCabinAudio(long place,int minutes,string id){var row=S.Db.One("SELECT name FROM places WHERE id="+place);var name=row.IsEmpty?"":row.S("name");try{string host=AudioGet(place,"host","");string key=AudioGet(place,"key","");string sound=AudioGet(place,"sound","voice");int volume=ClubService.Int(AudioGet(place,"volume","70"),0,100);var text=minutes==0?"В кабинке "+name+" через одну минуту закончится время.":"В кабинке "+name+" осталось "+minutes+" минут.";await Task.Factory.StartNew(()=>CabinAudio.Send(host,key,id,9000+(int)(place%900),0,sound,volume));}catch(Exception){}}
-
  void NetworkControl(long place){var status=S.ConsoleSetting(place,"host","");if(status==""){NetworkSettings(place);return;}
   var f=new Form(this,"Управление PS · LAN / Wi-Fi");f.Note(S.Db.One("SELECT name FROM places WHERE id="+place).S("name")+" · "+S.ConsoleSetting(place,"host","")+" · "+(S.ConsoleSetting(place,"transport","lan")=="lan"?"LAN":"Wi-Fi"));
   f.Note("Включение выполняется из режима покоя. Полное выключение и обесточивание не используются.");
   TextBlock result=UI.Text("Проверьте связь с приставкой.",15,"#CED7E6");f.Fields.Children.Add(result);
   var buttons=new StackPanel();f.Fields.Children.Add(buttons);
   foreach(var cmd in new[]{"status","wake","standby"}){
-   buttons.Children.Add(UI.Button(cmd=="status"?"Проверить связь":cmd=="wake"?"Включить PS":"Перевести в режим покоя",async()=>{
-    var u=S.User;if(u==null||(u.S("role")!="owner"&&u.S("role")!="admin"&&u.S("role")!="cashier")){WpfMessage.Show(f,"Недостаточно прав для управления питанием. Доступно кассиру, администратору и владельцу.","Ошибка PS");return;}
-    if(cmd!="status") S.Db.Run("INSERT INTO audit_logs(user_id,user_name,action,entity) VALUES("+u.N("id")+","+Database.Q(u.S("name"))+","+Database.Q(cmd=="wake"?"Включение PS через LAN / Wi-Fi":"Переход PS в режим покоя через LAN / Wi-Fi")+",'Console:"+place+"')");
-    if(cmd!="status" && S.OpenSession(place)!=null){WpfMessage.Show(f,"Сначала завершите открытую сессию.","PS");return;}
-    if(ConsoleNetwork.IsLocal(S.ConsoleSetting(place,"host","")))S.SaveConsoleNetwork(place,S.ConsoleSetting(place,"host",""),S.ConsoleSetting(place,"transport","lan"),S.ConsoleSetting(place,"profile",""),S.ConsoleSetting(place,"python",ConsoleNetwork.DefaultPython),false,"manual",0);
-    result.Text="Выполняется…";result.Foreground=UI.B("#CED7E6");
-    if(cmd=="status" && S.ConsoleSetting(place,"host","").EndsWith(":8080")){var status2=await NetworkClient.StatusAsync(S.ConsoleSetting(place,"host",""));result.Text=status2.Message;result.Foreground=UI.B(status2.Ok?"#A7F3D0":"#FAB4B4");return;}
-    ConsoleResult r;try{r=(cmd=="status"?(await S.AuthorizedNetworkStatusAsync(place)):(await S.AuthorizedNetworkWakeAsync(place)));}catch(Exception x){r=ConsoleResult.Failure(x.Message,ConsoleFailure.Other);}
-    result.Text=r.Message;result.Foreground=UI.B(r.Ok?"#A7F3D0":"#FAB4B4");if(r.Ok) Refresh();
-   },cmd=="wake"));
+   buttons.Children.Add(UI.Button(cmd=="status"?"Проверить связь":cmd=="wake"?"Включить PS":"Перевести в режим покоя",()=>RunConsoleCommand(place,cmd,result,buttons),cmd=="wake"));
   }
-  if(S.User.S("role")=="owner")f.Fields.Children.Add(UI.Button("Настройки подключения",()=>NetworkSettings(place),false));
+  if(S.User.S("role")=="owner")f.Fields.Children.Add(UI.Button("Настройки подключения",()=>OpenNetworkSettings(f,place),false));
   f.ShowDialog();
  }
  void NetworkSettings(long place) {
@@ -152,7 +99,7 @@ public partial class MainWindow : Window {
   if(S.Sync==null){Hint("Кухня работает с общей базой клуба. Войдите в аккаунт и подключитесь к интернету.");return;}
   body.Children.Add(UI.Button("Открыть кухню и ингредиенты",()=>new KitchenWindow(this,CustomersStore()).ShowDialog(),true));
  }
- void ChangePasswordDialog(){var f=new Form(this,"Мой пароль");f.Note("Минимум 8 символов: большая и маленькая буквы и цифра.");var current=f.Password("Текущий пароль");var next=f.Password("Новый пароль");var confirm=f.Password("Повторите новый пароль");var status=UI.Text("",13,"#F5B95E");f.Fields.Children.Add(status);f.Fields.Children.Add(UI.Button("Забыли пароль? Восстановить по email",()=>Process.Start(new ProcessStartInfo("https://arcade-hall.example/forgot/"){UseShellExecute=true}),false));bool busy=false;var save=UI.Button("Сохранить пароль",async()=>{if(busy)return;busy=true;status.Text="Проверяю аккаунт…";status.Foreground=UI.B("#F5B95E");try{await Program.Cloud.ChangePasswordAsync(current.Password,next.Password,confirm.Password);status.Foreground=UI.B("#A7F3D0");status.Text="Пароль обновлён.";current.Password="";next.Password="";confirm.Password="";await ClubScreen.RestoreMainWindowDelayed(2000);}catch(Exception x){status.Foreground=UI.B("#FAB4B4");status.Text=ClubService.Detail(x);}finally{busy=false;}},true);f.Fields.Children.Add(save);f.Fields.Children.Add(UI.Button("Отмена",()=>f.Close(),false));f.Closing+=(_,e)=>{if(busy)e.Cancel=true;};f.ShowDialog();}
+ void ChangePasswordDialog(){var f=new Form(this,"Мой пароль");f.Note("Минимум 8 символов: большая и маленькая буквы и цифра.");var p=new PasswordChange{f=f,owner=this,current=f.Password("Текущий пароль"),next=f.Password("Новый пароль"),confirm=f.Password("Повторите новый пароль"),status=UI.Text("",13,"#F5B95E")};f.Fields.Children.Add(p.status);f.Fields.Children.Add(UI.Button("Забыли пароль? Восстановить по email",()=>Process.Start(new ProcessStartInfo("https://arcade-hall.example/forgot/"){UseShellExecute=true}),false));f.Fields.Children.Add(UI.Button("Сохранить пароль",p.Save,true));f.Fields.Children.Add(UI.Button("Отмена",p.Cancel,false));f.Closing+=p.OnClosing;f.ShowDialog();}
  long WarningSeconds{get{int m;return (int.TryParse(S.Setting("warning","10"),out m)?m:10)*60L;}}
  bool IsEndingSoon(long place){return S.Db.Query("SELECT * FROM sessions WHERE place_id="+place+" AND status='open' AND session_type='prepaid' AND ended_at=0").Any(r=>ClubService.Remaining(r)<=WarningSeconds);}
  string HallSignature(){return string.Join("|",S.Db.Query("SELECT * FROM places WHERE active=1 ORDER BY id").Select(p=>p.N("id")+":"+S.GetGamingPlaceStatus(p,ClubService.Now)+":"+IsEndingSoon(p.N("id"))))+"/"+string.Join(",",S.Db.Query("SELECT id,ended_at,paused,place_id FROM sessions WHERE status='open' ORDER BY id").Select(s=>string.Join(":",s.Values)));}

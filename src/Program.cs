@@ -28,8 +28,10 @@ namespace ZalmeRia {
      // OnExplicitShutdown keeps the login dialog from ending the application when it closes,
      // before a main window exists.
      var app=new Application();UI.Theme(app);app.ShutdownMode=ShutdownMode.OnExplicitShutdown;
-     if(args.Contains("--owner")){app.ShutdownMode=ShutdownMode.OnMainWindowClose;app.Run(new OwnerWindow());return 0;}
      string data=screenshot?System.IO.Path.Combine(System.IO.Path.GetTempPath(),"ZalmeRia-preview-"+Guid.NewGuid().ToString("N")):System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZalmeRiaManager");
+     // Owner mode signs in without choosing a branch, so the active branch of a running cash desk
+     // stays as it is.
+     if(args.Contains("--owner")){Cloud=new CloudAccess(data);if(new AccountLoginWindow(Cloud,false).ShowDialog()==true){app.ShutdownMode=ShutdownMode.OnMainWindowClose;app.Run(new ClubOwnerToolsWindow(Cloud,false));}Cloud.Dispose();return 0;}
      if(!screenshot){
       Cloud=new CloudAccess(data);
       var login=new AccountLoginWindow(Cloud,true);
@@ -62,7 +64,10 @@ namespace ZalmeRia {
        if(boundClub!=Cloud.State.ClubId)throw new Exception("Эта SQLite-база принадлежит другому клубу.");
        db.Run("INSERT OR REPLACE INTO settings(key,value) VALUES('cloud_club_id',"+Database.Q(Cloud.State.ClubId)+")");
       }
-      if(Cloud!=null&&Cloud.AccountAuthenticated){svc.UseCloudAccount(Cloud);svc.Sync=new CloudSync(db,Cloud);svc.Sync.SyncNow();}
+      if(Cloud!=null&&Cloud.AccountAuthenticated){svc.UseCloudAccount(Cloud);svc.Sync=new CloudSync(db,Cloud);
+       // A resumed account may start without internet; it then works within the offline lease that
+       // Require checks, and the sync status tells the cashier.
+       try{svc.Sync.SyncNow();}catch(HttpRequestException){}catch(TaskCanceledException){}}
       var win=new MainWindow(svc);app.MainWindow=win;
       app.ShutdownMode=ShutdownMode.OnMainWindowClose;
       if(!screenshot)Updates.CheckInBackground(win,false);
