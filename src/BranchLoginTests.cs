@@ -48,7 +48,7 @@ namespace ZalmeRia
                     if (Expected != Current) return Reply(new { message = "branch_context_changed" }, 409);
                     string name = Current == A ? "Club A" : "Club B";
                     body = new { club_id = Current, club_name = name, user_id = User,
-                        user_name = "Owner", role = "owner", last_seen_at = DateTime.UtcNow.ToString("o"),
+                        user_name = "Owner", role = "owner", server_time = DateTime.UtcNow.ToString("o"),
                         offline_until = DateTime.UtcNow.AddHours(72).ToString("o") };
                 }
                 return Reply(body, 200);

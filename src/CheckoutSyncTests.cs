@@ -31,7 +31,7 @@ namespace ZalmeRia {
     Check(service.Goods(sid)==200000,"Cloud goods total wins over incomplete local lines (2000 versus 1000)",log);
     Check(ClubService.PlayAmount(service.Session(sid),ClubService.Now)==2560000,"Server finalized game amount is preserved",log);
     long card=db.Num("SELECT id FROM methods WHERE cloud_code='card'");
-    server.Snapshot=new{items=new[]{new{id=cloudSession,place_id=cloudPlace,tariff_id=cloudTariff,started_at=DateTime.UtcNow.AddHours(-12).ToString("o"),ended_at=DateTime.UtcNow.ToString("o"),session_type="closed",status="open",payment_status="paid",play_amount=25600,goods_amount=2000,total_amount=27600}}};
+    server.Snapshot=new{sessions=new[]{new{id=cloudSession,cabin_id=cloudPlace,tariff_id=cloudTariff,started_at=DateTime.UtcNow.AddHours(-12).ToString("o"),ended_at=DateTime.UtcNow.ToString("o"),session_type="closed",status="open",payment_status="paid",play_amount=25600,items_amount=2000,total=27600}}};
     // Server rejection must surface its own message text and leave the sales table empty.
     server.Reject=true;bool rejected=false;try{service.Checkout(sid,0,0,0,"",card,2760000,0,0,false);}catch(Exception ex){rejected=ex.Message=="Сумма оплат не совпадает с итогом";}
     Check(rejected &&db.Num("SELECT count(*) FROM sales")==0,"Server validation message visible; rejection does not create local receipt",log);
@@ -56,10 +56,10 @@ namespace ZalmeRia {
    public object Snapshot;public decimal Paid;public int Payments;public bool Reject;public bool DropReply;public HashSet<string> Seen=new HashSet<string>();
    protected override async Task<HttpResponseMessage>SendAsync(HttpRequestMessage request,CancellationToken token){
     var serializer=new System.Web.Script.Serialization.JavaScriptSerializer();var envelope=serializer.Deserialize<Dictionary<string,object>>(await request.Content.ReadAsStringAsync());
-    if(Convert.ToString(envelope["p_action"])=="session"){
+    if(Convert.ToString(envelope["action"])=="session"){
      if(Reject)return new HttpResponseMessage(HttpStatusCode.BadRequest){Content=new StringContent("{\"code\":\"P0001\",\"message\":\"Сумма оплат не совпадает с итогом\"}",Encoding.UTF8,"application/json")};
      // A repeated operation_id gets a plain OK without counting, the same as an idempotent server.
-     var payload=(Dictionary<string,object>)envelope["p_payload"];string operation=Convert.ToString(payload["operation_id"]);if(Seen.Contains(operation))return new HttpResponseMessage(HttpStatusCode.OK){Content=new StringContent("{}")};
+     var payload=(Dictionary<string,object>)envelope["payload"];string operation=Convert.ToString(payload["operation_id"]);if(Seen.Contains(operation))return new HttpResponseMessage(HttpStatusCode.OK){Content=new StringContent("{}")};
      var fields=(Dictionary<string,object>)payload["payload"];foreach(var value in (System.Collections.IEnumerable)fields["payments"])Paid+=Convert.ToDecimal(((Dictionary<string,object>)value)["amount"]);Payments++;Seen.Add(operation);
      // Throwing after the payment is counted mimics a reply lost after the commit. It fires once,
      // then clears.

@@ -154,7 +154,7 @@ namespace ZalmeRia
             CloudState original = Api.Json.Deserialize<CloudState>(Api.Json.Serialize(State));
             try
             {
-                object activated = await Api.Request("/rest/v1/rpc/switch_active_club", new Dictionary<string, object> { { "in_club_id", id } });
+                object activated = await Api.Request("/rest/v1/rpc/switch_active_club", new Dictionary<string, object> { { "p_club", id } });
                 // The server must confirm the requested branch. Any other id stops the login
                 // before the lease is touched.
                 Dictionary<string, object> activeBranch = (Dictionary<string, object>)activated; if (Convert.ToString(activeBranch["id"]) != id) throw new CloudDenied("Сервер вернул другой филиал.");
@@ -176,7 +176,7 @@ namespace ZalmeRia
             // The server's active club was already switched. On failure, try to switch it back to
             // the previous club so server and local state match again. Errors from that attempt
             // are ignored so the original failure is the one reported.
-            if (failure != null && leased && !string.IsNullOrEmpty(original.ClubId)) try { await Api.Request("/rest/v1/rpc/switch_active_club", new Dictionary<string, object> { { "in_club_id", original.ClubId } }); } catch { }
+            if (failure != null && leased && !string.IsNullOrEmpty(original.ClubId)) try { await Api.Request("/rest/v1/rpc/switch_active_club", new Dictionary<string, object> { { "p_club", original.ClubId } }); } catch { }
             // Restore the snapshot and save it. Rethrow through ExceptionDispatchInfo so the first
             // failure keeps its stack trace.
             if (failure != null) { State = original; Api.ExpectedClubId = original.ClubId; AccountAuthenticated = false; Save(); System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw(); }

@@ -26,7 +26,7 @@ namespace ZalmeRia {
             Directory.CreateDirectory(data);
             FakeHandler handler = new FakeHandler();
             CloudApi api = new CloudApi(handler);
-            string club = Guid.NewGuid().ToString(); Func<string,string> ok = id => api.Json.Serialize(new { club_id=id, club_name="Test isolated club", created_at=DateTime.UtcNow.ToString("o"), expires_at=DateTime.UtcNow.AddHours(72).ToString("o") });
+            string club = Guid.NewGuid().ToString(); Func<string,string> ok = id => api.Json.Serialize(new { club_id=id, club_name="Test isolated club", server_time=DateTime.UtcNow.ToString("o"), offline_until=DateTime.UtcNow.AddHours(72).ToString("o") });
             Action first=null, expiredRefresh=null, revoked=null, movedClub=null, notMigrated=null, missingMigration=null;
             using (CloudAccess cloud = new CloudAccess(data, api)) {
                 Reject(() => cloud.Require(), "Fresh installation cannot run without activation", log);
@@ -91,7 +91,7 @@ namespace ZalmeRia {
                 handler.Reply = ok(club); cloud.Refresh().GetAwaiter().GetResult();
                 using (Database db=new Database(Path.Combine(data,"test.sqlite"))) {
                     cloud.Upload(db).GetAwaiter().GetResult();
-                    Check(handler.LastBody.Contains("backup_put") && handler.LastBody.Contains("backup_id"), "Cloud backup includes an idempotency identifier", log);
+                    Check(handler.LastBody.Contains("backup_put") && handler.LastBody.Contains("snapshot_id"), "Cloud backup includes an idempotency identifier", log);
                     Check(!handler.LastBody.Contains("club_id"), "Client cannot choose backup destination club", log);
                 }
                 // 150 zero bytes are valid Base64 but cannot be an SQLite file.
@@ -116,7 +116,7 @@ namespace ZalmeRia {
                 // Recomputed on every non-auth request, so it reflects the most recent club call
                 // only.
                 authorized=request.Headers.Authorization!=null && request.Headers.Authorization.Parameter=="test-access";
-                return api.Json.Serialize(new { club_id=club, club_name="Account Test", user_id=uid, name="Owner", role=role, created_at=DateTime.UtcNow.ToString("o"), expires_at=DateTime.UtcNow.AddHours(72).ToString("o") });
+                return api.Json.Serialize(new { club_id=club, club_name="Account Test", user_id=uid, user_name="Owner", role=role, server_time=DateTime.UtcNow.ToString("o"), offline_until=DateTime.UtcNow.AddHours(72).ToString("o") });
             };
             Action revoked=null;
             CloudAccess cloud=new CloudAccess(data,api);

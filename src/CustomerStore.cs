@@ -40,7 +40,7 @@ public sealed class CustomerStore {
   var saved=service.Db.Query("SELECT value FROM settings WHERE key="+Database.Q(key));string operation=saved.Count>0?saved[0].S("value"):Guid.NewGuid().ToString();service.Db.Run("INSERT OR IGNORE INTO settings(key,value) VALUES("+Database.Q(key)+","+Database.Q(operation)+")");body["operation_id"]=operation;
   // The key is deleted only after the RPC returns; if it throws, the id stays for the next
   // attempt.
-  await cloud.AuthenticatedRpc(pass?"customer_pass_command":"customer_bonus_command",new{action,body});service.Db.Run("DELETE FROM settings WHERE key="+Database.Q(key));}
+  await cloud.AuthenticatedRpc(pass?"customer_pass_command":"customer_bonus_command",new{action,payload=body});service.Db.Run("DELETE FROM settings WHERE key="+Database.Q(key));}
  public CustomerStore(ClubService service,CloudAccess cloud){
   // With sync on, a missing cloud login is an error rather than a silent switch to local storage.
   // The club id is captured here so Guard can detect a later branch change.
@@ -81,15 +81,15 @@ public sealed class CustomerStore {
   // The phone keeps only digits and '+', so formatting differences do not defeat the unique index.
   var phone=Regex.Replace(row.S("phone"),"[^0-9+]","");
   var consent=row.S("messaging_consent")=="1";
-  if(cloud!=null)await cloud.AuthenticatedRpc("business_command",new{action="save_customer",body=new{id,name,phone,email=row.S("email").Trim(),favorite_games=row.S("favorite_games"),notes=row.S("notes"),messaging_consent=consent}});
+  if(cloud!=null)await cloud.AuthenticatedRpc("business_command",new{action="save_customer",payload=new{id,name,phone,email=row.S("email").Trim(),favorite_games=row.S("favorite_games"),notes=row.S("notes"),messaging_consent=consent}});
   else service.Db.Tx(delegate{service.Db.Run("INSERT OR IGNORE INTO crm_customers(id,name) VALUES("+Database.Q(id)+","+Database.Q(name)+")");
    service.Db.Run("UPDATE crm_customers SET name="+Database.Q(name)+",phone="+Database.Q(phone)+",email="+Database.Q(row.S("email"))+",favorite_games="+Database.Q(row.S("favorite_games"))+",notes="+Database.Q(row.S("notes"))+",messaging_consent="+(consent?1:0)+" WHERE id="+Database.Q(id));
    service.Audit("Карточка клиента",id);});}
- public async Task Archive(string id,bool archived){await Guard();id=Guid.Parse(id).ToString();if(cloud!=null)await cloud.AuthenticatedRpc("business_command",new{action="archive_customer",body=new{id,archived}});else{service.Db.Run("UPDATE crm_customers SET archived="+(archived?1:0)+" WHERE id="+Database.Q(id));service.Audit("Архив клиента",id);}}
+ public async Task Archive(string id,bool archived){await Guard();id=Guid.Parse(id).ToString();if(cloud!=null)await cloud.AuthenticatedRpc("business_command",new{action="archive_customer",payload=new{id,archived}});else{service.Db.Run("UPDATE crm_customers SET archived="+(archived?1:0)+" WHERE id="+Database.Q(id));service.Audit("Архив клиента",id);}}
  public async Task Link(string customer,long session){await Guard();customer=Guid.Parse(customer).ToString();
   // A local session must already have a cloud id from sync; otherwise the link cannot be sent.
   if(cloud!=null){var id=service.Sync.CloudId("sessions",session);if(string.IsNullOrEmpty(id))throw new Exception("Сессия ещё не загружена с сервера.");
-   await cloud.AuthenticatedRpc("business_command",new{action="link_visit",body=new{customer,session_id=id}});return;}
+   await cloud.AuthenticatedRpc("business_command",new{action="link_visit",payload=new{customer,session_id=id}});return;}
   service.Db.Tx(delegate{if(service.Db.Num("SELECT count(*) FROM crm_customers WHERE id="+Database.Q(customer)+" AND archived=0")==0)throw new Exception("Клиент недоступен.");
    // Linking the same session to the same customer again is a no-op; linking it to another
    // customer is refused.
@@ -109,11 +109,11 @@ public sealed class CustomerStore {
   // Only "prepare" gets a stable operation id; "save" is sent without one.
   if(action=="prepare"){var serialized=cloud.Api.Json.Serialize(body);string hash;using(var sha=SHA256.Create())hash=Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(serialized)));key="kitchen-operation:"+club+":"+hash;var saved=service.Db.Query("SELECT value FROM settings WHERE key="+Database.Q(key));string operation=saved.Count>0?saved[0].S("value"):Guid.NewGuid().ToString();service.Db.Run("INSERT OR IGNORE INTO settings(key,value) VALUES("+Database.Q(key)+","+Database.Q(operation)+")");body["operation_id"]=operation;}
   // As with benefits, the stored id is cleared only after a successful call.
-  await cloud.AuthenticatedRpc("kitchen_command",new{action,body});if(key!=null)service.Db.Run("DELETE FROM settings WHERE key="+Database.Q(key));}
+  await cloud.AuthenticatedRpc("kitchen_command",new{action,payload=body});if(key!=null)service.Db.Run("DELETE FROM settings WHERE key="+Database.Q(key));}
  /// <summary>
  /// Only tournaments are read club-wide; entries and matches need a tournament id that parses as a
  /// GUID.
  /// </summary>
  public Task<List<Row>> TournamentRows(string kind,string id){if(!Online)throw new Exception("Для турниров войдите в аккаунт клуба.");if(!new[]{"tournaments","tournament_entries","tournament_matches"}.Contains(kind))throw new ArgumentException("kind");return Read(kind,"*",kind=="tournaments"?"":"&tournament_id=eq."+Guid.Parse(id));}
- public async Task TournamentCommand(string action,Dictionary<string,object>payload){await Guard();if(!Online)throw new Exception("Для турниров нужен интернет и вход в аккаунт клуба.");if(!new[]{"create_tournament","add_entry","remove_entry","start_tournament","cancel_tournament","match_result"}.Contains(action))throw new ArgumentException("action");await cloud.AuthenticatedRpc("business_command",new{action=action,body=payload});}
+ public async Task TournamentCommand(string action,Dictionary<string,object>payload){await Guard();if(!Online)throw new Exception("Для турниров нужен интернет и вход в аккаунт клуба.");if(!new[]{"create_tournament","add_entry","remove_entry","start_tournament","cancel_tournament","match_result"}.Contains(action))throw new ArgumentException("action");await cloud.AuthenticatedRpc("business_command",new{action=action,payload=payload});}
 }}

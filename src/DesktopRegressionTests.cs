@@ -24,16 +24,18 @@ namespace ZalmeRia
         }
 
         /// <summary>
-        /// SleepTests reuses the temp folder created by AppearanceTests for its database file.
+        /// AppearanceTests needs the WPF runtime, so MainWindow.Smoke runs it; SleepTests makes its
+        /// own temp folder for its database file.
         /// </summary>
         public static void Run(List<string> log)
         {
-            var folder = AppearanceTests(log);
+            var folder = Path.Combine(Path.GetTempPath(), "ZalmeRia-sleep-tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
             UpdateTests(log);
             SleepTests(folder, log);
         }
 
-        private static string AppearanceTests(List<string> log)
+        internal static string AppearanceTests(List<string> log)
         {
             var folder = Path.Combine(Path.GetTempPath(), "ZalmeRia-appearance-tests-" + Guid.NewGuid());
             Directory.CreateDirectory(folder);

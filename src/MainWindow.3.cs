@@ -112,6 +112,9 @@ public partial class MainWindow : Window {
             open();
             results.Add("PASS: modal constructed and displayed");
         }
+        // Self-test checks that need the WPF runtime.
+        PasswordTests.Field(results);
+        DesktopRegressionTests.AppearanceTests(results);
         File.WriteAllLines(Path.Combine(directory, "ui-results.txt"), results);
     }
     public void Capture(string path)

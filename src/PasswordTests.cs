@@ -70,6 +70,11 @@ namespace ZalmeRia {
     // must be kept afterwards.
     Check(server.Bearer=="verified"&&server.Password=="Abcdefg1"&&api.RefreshToken=="fresh","Cloud password uses verified identity and preserves fresh session",log);
    }
+  }
+  /// <summary>
+  /// Needs the WPF runtime, so MainWindow.Smoke runs it rather than Tests.Run.
+  /// </summary>
+  internal static void Field(List<string> log){
    var field=new PasswordField(new PasswordBox());field.Hidden.Password="Abcdefg1";field.Toggle();
    Check(field.VisibleText.Text=="Abcdefg1"&&field.Hidden.Visibility==Visibility.Collapsed,"Eye reveals current input",log);
    field.VisibleText.Text="Newvalue2";field.Toggle();

@@ -76,10 +76,10 @@ namespace ZalmeRia {
                     // The object goes through serialize and deserialize so the snapshot has the
                     // same dictionary and list shape as a parsed server reply.
                     Res data = js.Deserialize<Res>(js.Serialize(new {
-                        sessions = new[] { new { cloud_id = box, place_id = place, tariff_id = tariff, started_at = DateTime.UtcNow.AddHours(-1).ToString("o"), finished_at = DateTime.UtcNow.ToString("o"), session_type = "closed", status = "open", payment_status = "paid", seconds = 1000, play_amount = 1500, amount = 2500, receipt_no = 1046 } },
-                        session_items = new[] { new { cloud_id = line, session_id = box, product_id = product, kind = "product", name = "Original tea", quantity = 1.5m, price = 1000, amount = 1500 } },
-                        payments = new[] { new { cloud_id = box, method_name = "cash", status = "paid", amount = 2500 } },
-                        audit = new[] { new { cloud_id = action, action = "session_item_removed", actor = "Cashier", at = DateTime.UtcNow.ToString("o"), value = new { item_name = "Original tea", quantity = 1.5m, reason = "Mistake" } } }
+                        sessions = new[] { new { id = box, cabin_id = place, tariff_id = tariff, started_at = DateTime.UtcNow.AddHours(-1).ToString("o"), ended_at = DateTime.UtcNow.ToString("o"), session_type = "closed", status = "open", payment_status = "paid", seconds = 1000, play_amount = 1500, total = 2500, receipt_number = 1046 } },
+                        session_items = new[] { new { id = line, session_id = box, product_id = product, item_type = "product", name_snapshot = "Original tea", quantity = 1.5m, unit_price = 1000, total_price = 1500 } },
+                        payments = new[] { new { session_id = box, method_name = "cash", status = "paid", amount = 2500 } },
+                        audit_logs = new[] { new { id = action, action = "session_item_removed", actor_name = "Cashier", created_at = DateTime.UtcNow.ToString("o"), metadata = new { name = "Original tea", quantity = 1.5m, reason = "Mistake" } } }
                     }));
                     // The snapshot is applied twice on purpose; the count checks below require
                     // exactly one payment and one audit row.

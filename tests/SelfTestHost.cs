@@ -12,7 +12,7 @@ static class SelfTestHost
         int code = ZalmeRia.Tests.Run(output);
         string[] log = File.ReadAllLines(output);
         foreach (string line in log) Console.WriteLine(line);
-        int passed = log.Count(l => l.StartsWith("PASS: "));
+        int passed = log.Count(l => l.StartsWith("PASS"));
         // Tests.Run stops at the first failure, which it logs as an exception.
         int failed = code == 0 ? 0 : 1;
         Console.WriteLine(passed + " passed, " + failed + " failed");
