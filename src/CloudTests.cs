@@ -143,6 +143,10 @@ namespace ZalmeRia {
                 // earlier.
                 handler.Offline=true; cloud.ResumeAccount().GetAwaiter().GetResult();
                 Check(cloud.Status.StartsWith("Офлайн"), "Saved account can work within existing offline lease", log);
+                // Program.Main lets the start-up sync fail with a network error only, so an offline
+                // resume must surface as HttpRequestException.
+                bool offlineSync=false; using (Database db=new Database(Path.Combine(data,"account.sqlite"))) try { new CloudSync(db,cloud).SyncNow(); } catch(HttpRequestException) { offlineSync=true; }
+                Check(offlineSync && cloud.AccountAuthenticated, "Offline start-up sync fails as a network error within the lease", log);
                 // Code 401 is the account-login form of denial and must also persist Revoked.
                 handler.Offline=false; handler.Code=401;
                 if (revoked == null) {
