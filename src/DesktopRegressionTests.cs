@@ -29,10 +29,8 @@ namespace ZalmeRia
         /// </summary>
         public static void Run(List<string> log)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "ZalmeRia-sleep-tests-" + Guid.NewGuid());
-            Directory.CreateDirectory(folder);
             UpdateTests(log);
-            SleepTests(folder, log);
+            SleepTests(log);
         }
 
         internal static string AppearanceTests(List<string> log)
@@ -74,8 +72,10 @@ namespace ZalmeRia
             Updates.EndCheck();
         }
 
-        private static void SleepTests(string folder, List<string> log)
+        private static void SleepTests(List<string> log)
         {
+            var folder = Path.Combine(Path.GetTempPath(), "ZalmeRia-sleep-tests-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
             using var db = new Database(Path.Combine(folder, "sleep.sqlite"));
             int sent = 0;
             var service = new ClubService(db);
