@@ -64,6 +64,7 @@ public partial class MainWindow : Window {
    Notify(place,m,Guid.NewGuid().ToString());
   }
  }
+
  void NetworkControl(long place){var status=S.ConsoleSetting(place,"host","");if(status==""){NetworkSettings(place);return;}
   var f=new Form(this,"Управление PS · LAN / Wi-Fi");f.Note(S.Db.One("SELECT name FROM places WHERE id="+place).S("name")+" · "+S.ConsoleSetting(place,"host","")+" · "+(S.ConsoleSetting(place,"transport","lan")=="lan"?"LAN":"Wi-Fi"));
   f.Note("Включение выполняется из режима покоя. Полное выключение и обесточивание не используются.");
