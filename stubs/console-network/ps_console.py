@@ -15,8 +15,6 @@ def reply(ok, message, code=0, **extra):
 
 
 def main(args):
-    if len(args) < 2:
-        reply(False, "Укажите команду и адрес PS.", 2)
     command, host = args[0], args[1]
     states = {}
     if os.path.exists(STATE):
