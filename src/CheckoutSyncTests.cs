@@ -46,7 +46,7 @@ namespace ZalmeRia {
     // total was sent.
     Check(server.Payments==1&&server.Paid==27600,"Checkout sends complete 27600 total to server",log);
     Check(db.Num("SELECT total FROM sales")==2760000&&db.Num("SELECT goods FROM sales")==200000,"Receipt uses the same authoritative totals",log);
-    Check(db.One("SELECT status FROM sessions WHERE id="+sid).S("status")=="closed","Confirmed cloud checkout closes local session",log);
+    Check(db.One("SELECT status FROM sessions WHERE id="+sid).S("status")=="closed"&&db.Num("SELECT closed FROM sessions WHERE id="+sid)>0,"Confirmed cloud checkout closes local session with its closing time",log);
    }
   }
   /// <summary>

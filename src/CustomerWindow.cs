@@ -86,7 +86,7 @@ namespace ZalmeRia
                     var row = Current; if (row == null) return;
                     // This local rows shadows the field, so the loaded client list is left
                     // unchanged.
-                    await Safe(async () => { var rows = await store.History(row.S("id")); details.Text = rows.Count == 0 ? "Привязанных посещений пока нет." : string.Join("\n", rows.Select(VisitLine)); });
+                    await Safe(async () => { var rows = await store.History(row.S("id")); details.Text = rows.Count == 0 ? "Привязанных посещений пока нет." : string.Join("\n", rows.Select(VisitLine)); status.Text = "Посещений: " + rows.Count; });
                 }));
             }
             else actions.Children.Add(UI.Button("Выбрать", () =>

@@ -100,6 +100,9 @@ namespace ZalmeRia
         {
             // Ensures the parent folder exists, since sqlite3_open will not create directories.
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            // A failed open or start-up step closes the handle, since no object is returned to dispose.
+            try
+            {
             if (sqlite3_open(U(path), out db)!=0) throw new Exception("Не удалось открыть SQLite.");
             // Functions are registered before Schema runs, so nothing executed during start-up can
             // hit a missing function.
@@ -113,6 +116,8 @@ namespace ZalmeRia
             // сброс уже неизвестного состояния уже нечего, так что стол возвращается
             // в готовность для честного решения кассира.
             Run("UPDATE places SET state='ready' WHERE state='cleaning'");
+            }
+            catch { Dispose(); throw; }
         }
         /// <summary>
         /// Prepares and steps a single statement. Text after the first statement is ignored because

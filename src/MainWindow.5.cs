@@ -98,14 +98,15 @@ var volume=f.Input("Громкость 0–100",AudioGet(place,"volume","70"));
 TextBlock result=UI.Text("",13,"#9CADC5");
 f.Fields.Children.Add(result);
 Func<string> chosen=()=>mode.SelectedIndex==0?"voice":mode.SelectedIndex==1?"voice-male":sound.Text.Trim();
+Func<string> secret=()=>key.Password.Length>0?key.Password:AudioGet(place,"key","");
 bool busy=false;
 async void check(){if(busy)return;busy=true;result.Text="Проверяем…";
-try{var id=Guid.NewGuid().ToString();await CabinAudio.Send(host.Text.Trim(),key.Password,chosen(),ClubService.Int(volume.Text,0,100),15,id);result.Text="Приёмник завершил воспроизведение. Проверьте слышимость у игроков.";}catch(Exception ex){result.Text=ex.Message;}finally{busy=false;}}
+try{var id=Guid.NewGuid().ToString();await CabinAudio.Send(host.Text.Trim(),secret(),chosen(),ClubService.Int(volume.Text,0,100),15,id);result.Text="Приёмник завершил воспроизведение. Проверьте слышимость у игроков.";}catch(Exception ex){result.Text=ex.Message;}finally{busy=false;}}
 void save(){S.Owner();
 if(chosen().Length==0)throw new Exception("Укажите имя WAV-файла.");
 var schedule=CabinAudio.Minutes(minutes.Text);var level=ClubService.Int(volume.Text,0,100);
-if(enabled.IsChecked==true){ConsoleNetwork.Address(host.Text.Trim());if(key.Password.Length<32)throw new Exception("Нужен ключ приёмника от 32 символов.");}
-S.Db.Tx(()=>{AudioPut(place,"enabled",enabled.IsChecked==true?"1":"0");AudioPut(place,"host",host.Text.Trim());AudioPut(place,"key",key.Password);AudioPut(place,"minutes",String.Join(",",schedule));
+if(enabled.IsChecked==true){ConsoleNetwork.Address(host.Text.Trim());if(secret().Length<32)throw new Exception("Нужен ключ приёмника от 32 символов.");}
+S.Db.Tx(()=>{AudioPut(place,"enabled",enabled.IsChecked==true?"1":"0");AudioPut(place,"host",host.Text.Trim());AudioPut(place,"key",secret());AudioPut(place,"minutes",String.Join(",",schedule));
 AudioPut(place,"sound",chosen());AudioPut(place,"volume",level.ToString());});}
 f.Fields.Children.Add(UI.Button("Проверить приёмник",check));
 f.Fields.Children.Add(UI.Button("Сохранить",save,true));f.ShowDialog();}

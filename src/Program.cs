@@ -71,7 +71,7 @@ namespace ZalmeRia {
       var win=new MainWindow(svc);app.MainWindow=win;
       app.ShutdownMode=ShutdownMode.OnMainWindowClose;
       if(!screenshot)Updates.CheckInBackground(win,false);
-      if(screenshot){win.Show();win.UpdateLayout();if(args.Contains("--ui-test"))win.Smoke(args[1]);else win.Capture(args.Length>1?args[1]:"preview.png");win.Close();return 0;}
+      if(screenshot){win.Show();win.UpdateLayout();if(args.Contains("--ui-test"))win.Smoke(args.Length>1?args[1]:"ui-test");else win.Capture(args.Length>1?args[1]:"preview.png");win.Close();return 0;}
       else app.Run(win);
      }
      if(Cloud!=null)Cloud.Dispose();

@@ -14,7 +14,7 @@ namespace ZalmeRia
  {
   // A fresh database file per run keeps test data isolated from any previous run.
   var path=Path.Combine(Path.GetTempPath(),"ZalmeRia-workflow-"+Guid.NewGuid()+".sqlite");
-  using(var db=new Database(path)){
+  try{using(var db=new Database(path)){
    var s=new ClubService(db);s.Setup("Owner","owner","password123","Club","T");
    s.SavePlace(0,"PS","PS","","ready");s.SavePlace(0,"PS2","PS","","ready");
    s.SaveTariff(0,"Hour",200000,60);s.SaveTariff(0,"VIP",300000,60);s.SaveMethod("Cash",true);s.OpenShift(0);
@@ -57,6 +57,9 @@ namespace ZalmeRia
    db.Run("UPDATE place_conditions SET at="+(now-120));
    db.Run("UPDATE session_places SET started="+(now-60)+" WHERE session_id="+session+" AND ended=0");
    Check(s.Utilization(now-120,now).Count==2,"Utilization covers each place",log);
-  }
+   // Two minutes of cleaning on place 1 must keep their own column next to maintenance.
+   db.Run("UPDATE place_conditions SET state='cleaning' WHERE place_id=1");
+   Check(s.Utilization(now-120,now)[0].S("УБОРКА (мин)")==(2m).ToString("0.0"),"Utilization keeps cleaning minutes apart from maintenance",log);
+  }}finally{File.Delete(path);}
  }
 }}
