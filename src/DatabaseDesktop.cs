@@ -100,7 +100,8 @@ namespace ZalmeRia
         {
             // Ensures the parent folder exists, since sqlite3_open will not create directories.
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            // A failed open or start-up step closes the handle, since no object is returned to dispose.
+            // A failed open or start-up step closes the handle, since no object is returned to
+            // dispose.
             try
             {
             if (sqlite3_open(U(path), out db)!=0) throw new Exception("Не удалось открыть SQLite.");

@@ -60,5 +60,9 @@ static class SelfTestHost
             Console.WriteLine("FAIL: " + title + ": " + e.Message);
             return false;
         }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
     }
 }
