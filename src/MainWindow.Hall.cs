@@ -162,11 +162,11 @@ namespace ZalmeRia
         void CountWindow()
         {
             if (S.Sync == null || Program.Cloud == null || !S.User.S("login").StartsWith("cloud:")) { MessageBox.Show("Войдите в аккаунт сотрудника и подключитесь к интернету."); return; }
-            club=Program.Cloud.State.ClubId;
-            f = new Form(this, "Ревизия склада"); f.Height=700;
-            panel=new StackPanel(); msg=UI.Text("",14,"#EEEEEE"); f.Fields.Children.Add(msg); f.Fields.Children.Add(panel);
-            f.Loaded += (se,ev)=>ReadRevision(Run,null);
-            f.ShowDialog();
+            countClub=Program.Cloud.State.ClubId;
+            countForm = new Form(this, "Ревизия склада"); countForm.Height=700;
+            countPanel=new StackPanel(); countMessage=UI.Text("",14,"#EEEEEE"); countForm.Fields.Children.Add(countMessage); countForm.Fields.Children.Add(countPanel);
+            countForm.Loaded += (se,ev)=>ReadRevision(RunStockCount,null);
+            countForm.ShowDialog();
         }
         void TournamentsPage()
         {

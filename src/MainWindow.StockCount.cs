@@ -9,47 +9,47 @@ namespace ZalmeRia;
 
 public partial class MainWindow
 {
-    // The stock count form that CountWindow opens and Run fills.
-    Form f; StackPanel panel; TextBlock msg; string club; bool busy;
+    // The stock count form that CountWindow opens and RunStockCount fills.
+    Form countForm; StackPanel countPanel; TextBlock countMessage; string countClub; bool countBusy;
 
     // Остатки: current, history, start, count, confirm.
-    async Task Run(string action, string sheet, string item, decimal? amount, string seen)
+    async Task RunStockCount(string action, string sheet, string item, decimal? amount, string seen)
     {
         // A second call while one is in flight is dropped, not queued, so rapid clicks send one
-        // command; busy is cleared only in finally.
-        if (busy) return;
-        busy = true;
-        panel.IsEnabled = false;
+        // command; countBusy is cleared only in finally.
+        if (countBusy) return;
+        countBusy = true;
+        countPanel.IsEnabled = false;
         try
         {
             object reply = await Program.Cloud.AuthenticatedRpc("stock_count_command",
-                new { action = action, club = club, sheet = sheet, item = item, amount = amount, seen = seen });
+                new { action = action, club = countClub, sheet = sheet, item = item, amount = amount, seen = seen });
             var state = reply as Dictionary<string, object>;
-            panel.Children.Clear();
-            msg.Text = "";
-            panel.Children.Add(UI.Button("Текущая ревизия", async () => await Run("read", null, null, null, null)));
-            panel.Children.Add(UI.Button("История", async () => await Run("history", null, null, null, null)));
+            countPanel.Children.Clear();
+            countMessage.Text = "";
+            countPanel.Children.Add(UI.Button("Текущая ревизия", async () => await RunStockCount("read", null, null, null, null)));
+            countPanel.Children.Add(UI.Button("История", async () => await RunStockCount("history", null, null, null, null)));
             if (action == "history")
             {
                 // History replies are an array of closed counts, each opening that count by id.
                 foreach (Dictionary<string, object> h in (object[])reply)
                 {
                     var hid = h["id"].ToString();
-                    panel.Children.Add(UI.Button(Convert.ToString(h["closed_at"]), async () => await Run("read", hid, null, null, null)));
+                    countPanel.Children.Add(UI.Button(Convert.ToString(h["closed_at"]), async () => await RunStockCount("read", hid, null, null, null)));
                 }
                 return;
             }
             // A null reply means no open count, so the only action offered is to start one.
             if (state == null)
             {
-                panel.Children.Add(UI.Button("Начать ревизию", async () => await Run("start", null, null, null, null)));
+                countPanel.Children.Add(UI.Button("Начать ревизию", async () => await RunStockCount("start", null, null, null, null)));
                 return;
             }
             var id = Convert.ToString(state["id"]);
             // A count with closed_at set is confirmed and read-only: no save buttons and no
             // confirm button.
             var done = state["closed_at"] != null;
-            msg.Text = done ? "Подтверждена: " + state["owner_name"] : "Сохраните факт по каждому пересчитанному товару. Пусто — не считали.";
+            countMessage.Text = done ? "Подтверждена: " + state["owner_name"] : "Сохраните факт по каждому пересчитанному товару. Пусто — не считали.";
             foreach (object o in ((IEnumerable<object>)state["lines"]).ToArray())
             {
                 var l = (Dictionary<string, object>)o;
@@ -59,10 +59,10 @@ public partial class MainWindow
                 var v = Convert.ToString(l["current_version"]);
                 // Difference is actual minus expected, e.g. counted 8 against 10 expected shows
                 // -2; it is not computed when nothing was counted.
-                panel.Children.Add(UI.Text(l["name"] + " · учёт: " + l["expected"] + " " + l["unit"] + " · факт: " + (l["actual"] ?? "—") + " · разница: " + (l["actual"] == null ? "—" : (Convert.ToDecimal(l["actual"]) - Convert.ToDecimal(l["expected"])).ToString()) + " · " + l["counter"], 15, "#FFFFFF"));
-                if (!done) panel.Children.Add(UI.Button("Сохранить факт: " + l["name"], async () =>
+                countPanel.Children.Add(UI.Text(l["name"] + " · учёт: " + l["expected"] + " " + l["unit"] + " · факт: " + (l["actual"] ?? "—") + " · разница: " + (l["actual"] == null ? "—" : (Convert.ToDecimal(l["actual"]) - Convert.ToDecimal(l["expected"])).ToString()) + " · " + l["counter"], 15, "#FFFFFF"));
+                if (!done) countPanel.Children.Add(UI.Button("Сохранить факт: " + l["name"], async () =>
                 {
-                    var dlg = new Form(f, "Фактический остаток: " + l["name"]);
+                    var dlg = new Form(countForm, "Фактический остаток: " + l["name"]);
                     var count = dlg.Input("Количество · пусто означает пропустить", Convert.ToString(l["actual"]));
                     dlg.Submit("Применить строку", () => { });
                     if (dlg.ShowDialog() != true) return;
@@ -70,19 +70,19 @@ public partial class MainWindow
                     // Comma is turned into a dot so "2,5" parses as 2.5 under the invariant
                     // culture; signs are not accepted.
                     var text = count.Text.Trim().Replace(',', '.');
-                    if (text != "" && !decimal.TryParse(text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value)) { this.msg.Text = "Введите количество"; return; }
+                    if (text != "" && !decimal.TryParse(text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value)) { countMessage.Text = "Введите количество"; return; }
                     // An empty field sends a null amount, meaning the product was not counted.
-                    await Run("count", id, pid, text == "" ? (decimal?)null : value, v);
+                    await RunStockCount("count", id, pid, text == "" ? (decimal?)null : value, v);
                 }));
             }
-            if (!done && S.User.S("role") == "owner") panel.Children.Add(UI.Button("Подтвердить сохранённые остатки", async () => await Run("confirm", id, null, null, null)));
+            if (!done && S.User.S("role") == "owner") countPanel.Children.Add(UI.Button("Подтвердить сохранённые остатки", async () => await RunStockCount("confirm", id, null, null, null)));
         }
         catch (Exception ex)
         {
-            msg.Text = ex.Message;
-            // The retry button appears only if the failure came before the panel was rebuilt.
-            if (panel.Children.Count == 0) panel.Children.Add(UI.Button("Повторить", async () => await Run("read", null, null, null, null)));
+            countMessage.Text = ex.Message;
+            // The retry button appears only if the failure came before the countPanel was rebuilt.
+            if (countPanel.Children.Count == 0) countPanel.Children.Add(UI.Button("Повторить", async () => await RunStockCount("read", null, null, null, null)));
         }
-        finally { busy = false; panel.IsEnabled = true; }
+        finally { countBusy = false; countPanel.IsEnabled = true; }
     }
 }
