@@ -25,11 +25,11 @@ namespace ZalmeRia {
      S.Auth();
      result.Text=await Task.Run(()=>{
       using(var db=new Database(path)) {
-       var client=new ClubService(db){User=user};
-       return client.RunConsoleNetwork(place,command);
+       var service=new ClubService(db){User=user};
+       return service.RunConsoleNetwork(place,command);
       }
      });
-    } catch(Exception message) {result.Text=message.Message;}
+    } catch(Exception ex) {result.Text=ex.Message;}
    } finally {
     sleepBusy=false;
     buttons.IsEnabled=true;
@@ -62,8 +62,8 @@ namespace ZalmeRia {
       busy=false;
       f.Close();
       MessageBox.Show(owner,"Пароль изменён.","PS Club Manager");
-     } catch(Exception message) {
-      status.Text=message is HttpRequestException||message is TaskCanceledException?"Нет связи с сервером. Проверьте интернет и повторите.":message.Message;
+     } catch(Exception ex) {
+      status.Text=ex is HttpRequestException||ex is TaskCanceledException?"Нет связи с сервером. Проверьте интернет и повторите.":ex.Message;
      }
     } finally {
      busy=false;
@@ -86,13 +86,13 @@ namespace ZalmeRia {
      var user=S.User;
      await Task.Run(()=>{
       using(var db=new Database(path)) {
-       var client=new ClubService(db){User=user};
-       client.ProcessSleepJobs(client.SendConsoleSleep);
+       var service=new ClubService(db){User=user};
+       service.ProcessSleepJobs(service.SendConsoleSleep);
       }
      });
      if(page=="Зал")Refresh();
-    } catch(Exception message) {
-     if(notice!=null)notice.Text="Управление PS: "+message.Message;
+    } catch(Exception ex) {
+     if(notice!=null)notice.Text="Управление PS: "+ex.Message;
     }
    } finally {
     sleepBusy=false;
@@ -157,8 +157,8 @@ namespace ZalmeRia {
    if(selectedCustomer==null||startedSession<=0)return;
    try {
     await CustomersStore().Link(selectedCustomer.S("id"),startedSession);
-   } catch(Exception message) {
-    MessageBox.Show("Игра уже запущена. Не запускайте её повторно. Не удалось привязать клиента: "+message.Message+" Привяжите посещение в разделе Клиенты.");
+   } catch(Exception ex) {
+    MessageBox.Show("Игра уже запущена. Не запускайте её повторно. Не удалось привязать клиента: "+ex.Message+" Привяжите посещение в разделе Клиенты.");
    }
   }
   async void ApproveRevision(Func<string,string,string,decimal?,string,Task> run,string id) {

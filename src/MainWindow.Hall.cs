@@ -44,8 +44,7 @@ namespace ZalmeRia
             statusBar.Children.Add(UI.Button("Все — " + places.Count, () => { statusFilter = "all"; Refresh(); }, false));
             foreach (var state in ClubService.PlaceStatuses)
             {
-                string filter = state;
-                var button = UI.Button(ClubService.StatusLabel(state) + " — " + places.Count(p => S.GetGamingPlaceStatus(p, ClubService.Now) == state), () => { statusFilter = filter; Refresh(); }, false);
+                var button = UI.Button(ClubService.StatusLabel(state) + " — " + places.Count(p => S.GetGamingPlaceStatus(p, ClubService.Now) == state), () => { statusFilter = state; Refresh(); }, false);
                 button.BorderThickness = new Thickness(0, 0, 0, 3);
                 button.BorderBrush = UI.B(ClubService.StatusColor(state));
                 button.Foreground = UI.B(ClubService.StatusColor(state));
@@ -111,9 +110,8 @@ namespace ZalmeRia
                  long id = s.N("id"), ended = s.N("ended_at"); bool open = s.S("session_type")=="open"; long elapsed = ClubService.Elapsed(s, ClubService.Now), remaining = ClubService.Remaining(s);
                  if (clocks.ContainsKey(id)) clocks[id].Text = (ended>0 ? "К оплате · " : s.N("paused")==1 ? "Пауза · " : "") + Duration(open?elapsed:remaining);
                  if (amounts.ContainsKey(id)) amounts[id].Text = "Игра: " + Money(ClubService.PlayAmount(s, ClubService.Now)) + "\nС товарами: " + Money(ClubService.PlayAmount(s, ClubService.Now) + S.Goods(id));
-                    long remainingSeconds = ClubService.Remaining(s);
-                    if (!open && remainingSeconds <= WarningSeconds && s.N("ended_at") == 0 && s.N("paused") == 0 && S.Setting("sound", "1") == "1" && notified.Add(id + ":" + s.N("ends") + ":" + (remainingSeconds == 0 ? "end" : "warn"))) SystemSounds.Exclamation.Play();
-                    if (!open && remainingSeconds <= WarningSeconds && s.N("ended_at") == 0 && s.N("paused") == 0 && notice != null) notice.Text = "Сессия #" + id + ": " + (remainingSeconds == 0 ? "время вышло" : "осталось " + Duration(remainingSeconds));
+                    if (!open && remaining <= WarningSeconds && s.N("ended_at") == 0 && s.N("paused") == 0 && S.Setting("sound", "1") == "1" && notified.Add(id + ":" + s.N("ends") + ":" + (remaining == 0 ? "end" : "warn"))) SystemSounds.Exclamation.Play();
+                    if (!open && remaining <= WarningSeconds && s.N("ended_at") == 0 && s.N("paused") == 0 && notice != null) notice.Text = "Сессия #" + id + ": " + (remaining == 0 ? "время вышло" : "осталось " + Duration(remaining));
                 }
                 var pendingJobs = S.Db.Query("SELECT j.*,p.name FROM console_jobs j JOIN places p ON p.id=j.place_id WHERE j.status='pending' ORDER BY due LIMIT 1");
                 if (pendingJobs.Count>0 && notice != null) notice.Text = pendingJobs[0].S("name")+" перейдёт в режим покоя через "+Duration(Math.Max(0,pendingJobs[0].N("due")-ClubService.Now));
@@ -125,10 +123,10 @@ namespace ZalmeRia
         {
             var p = S.Db.One("SELECT * FROM places WHERE id=" + place);
             var f = new Form(this, "Режим покоя PS"); f.Note("Требуется подключённый и сопряжённый адаптер управления консолью. Адрес ниже принимает POST {command: standby} и подтверждает выполненную команду ответом 2xx.");
-            var en = f.Check("Включить автоматическое управление", p.N("sleep_enabled") == 1);
+            var enabled = f.Check("Включить автоматическое управление", p.N("sleep_enabled") == 1);
             var when = f.Select("Когда", new[] { C(0, ""), C(1, ""), C(2, "") }, p.S("sleep_when") == "finish" ? 1 : p.S("sleep_when") == "manual" ? 2 : 0);
             var delay = f.Input("Задержка, секунд", p.S("sleep_delay")); var endpoint = f.Input("Адрес адаптера этой PS", p.S("sleep_endpoint"));
-            f.Submit("Сохранить", () => S.SetSleepSettings(place, en.IsChecked == true, new[] { "payment", "finish", "manual" }[Form.Id(when)], ClubService.Int(delay.Text, 0, 86400), endpoint.Text)); f.ShowDialog();
+            f.Submit("Сохранить", () => S.SetSleepSettings(place, enabled.IsChecked == true, new[] { "payment", "finish", "manual" }[Form.Id(when)], ClubService.Int(delay.Text, 0, 86400), endpoint.Text)); f.ShowDialog();
         }
         void SessionView(long id)
         {

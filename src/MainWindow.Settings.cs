@@ -43,12 +43,12 @@ S.Db.Backup(d.FileName);S.Audit("Резервная копия",d.FileName);Mess
 bar.Children.Add(UI.Button("Изменить мой пароль",ChangePasswordDialog));
 bar.Children.Add(UI.Button("Проверить звук",()=>System.Media.SystemSounds.Exclamation.Play()));
 Hint("Способы оплаты создаются вручную. Отметка «наличные» включает способ в расчёт остатка кассы.");
-var b2=Bar();DataGrid grid=null;
-b2.Children.Add(UI.Button("+ Способ оплаты",()=>{var f=new Form(this,"Способ оплаты");
+var methodsBar=Bar();DataGrid grid=null;
+methodsBar.Children.Add(UI.Button("+ Способ оплаты",()=>{var f=new Form(this,"Способ оплаты");
 var name=f.Input("Название","");var cash=f.Check("Наличные (учитывать в остатке кассы)",false);
 f.Submit("Добавить",()=>S.SaveMethod(name.Text,cash.IsChecked==true));
 if(f.ShowDialog()==true)Refresh();}));
-b2.Children.Add(UI.Button("В архив",()=>{if(Ask("Архивировать способ оплаты?")){S.Archive("methods",Selected(grid));Refresh();}}));
+methodsBar.Children.Add(UI.Button("В архив",()=>{if(Ask("Архивировать способ оплаты?")){S.Archive("methods",Selected(grid));Refresh();}}));
 grid=Table("SELECT id AS 'ID',name AS 'Название',CASE cash WHEN 1 THEN 'Да' ELSE 'Нет' END AS 'Наличные' FROM methods WHERE active=1");
 Hint("Данные: "+Program.DataPath+"\nАвтоматическая копия создаётся при запуске (до 7 последних). При входе через аккаунт клуба данные сохраняются также на этом компьютере.");}
 void ClockTick(object sender,EventArgs e){Tick();}

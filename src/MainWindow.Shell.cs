@@ -24,9 +24,8 @@ public partial class MainWindow : Window {
             ["id"] = Guid.NewGuid().ToString(), ["name"] = "Второй филиал", ["address"] = "Демо · север", ["is_selected"] = false } }, null);
         branchPicker.Show();
         branchPicker.UpdateLayout();
-        var branchHost = (FrameworkElement)branchPicker;
-        var branchBitmap = new RenderTargetBitmap((int)branchHost.ActualWidth, (int)branchHost.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-        branchBitmap.Render(branchHost);
+        var branchBitmap = new RenderTargetBitmap((int)branchPicker.ActualWidth, (int)branchPicker.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        branchBitmap.Render(branchPicker);
         var branchEncoder = new PngBitmapEncoder();
         branchEncoder.Frames.Add(BitmapFrame.Create(branchBitmap));
         using (var file = File.Create(Path.Combine(directory, "branch-picker.png"))) branchEncoder.Save(file);
@@ -97,9 +96,8 @@ public partial class MainWindow : Window {
                         owned.UpdateLayout();
                         if (owned.Title == "Кухня и ингредиенты" || owned.Title == "Турниры" || owned.Title == "Бонусы и абонементы" || owned.Title == "Клиенты" || owned.Title.StartsWith("Звук для кабинки") || owned.Title == "Мой пароль" || owned.Title.Contains("Подключение PS") || owned.Title.StartsWith("Чек #"))
                         {
-                            var host = (FrameworkElement)owned;
-                            var bitmap = new RenderTargetBitmap((int)host.ActualWidth, (int)host.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-                            bitmap.Render(host);
+                            var bitmap = new RenderTargetBitmap((int)owned.ActualWidth, (int)owned.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                            bitmap.Render(owned);
                             var encoder = new PngBitmapEncoder();
                             encoder.Frames.Add(BitmapFrame.Create(bitmap));
                             using (var file = File.Create(Path.Combine(directory, owned.Title == "Кухня и ингредиенты" ? "kitchen.png" : owned.Title == "Турниры" ? "tournaments.png" : owned.Title == "Бонусы и абонементы" ? "benefits.png" : owned.Title == "Клиенты" ? "customers.png" : owned.Title.StartsWith("Звук для кабинки") ? "cabin-audio.png" : owned.Title == "Мой пароль" ? "password-change.png" : owned.Title.StartsWith("Чек #") ? "receipt.png" : "console-network-settings.png")))
@@ -208,7 +206,7 @@ public partial class MainWindow : Window {
             if (!S.Manager && !new[] { "Зал", "Касса", "Брони", "Смены", "Склад" }.Contains(item)) continue;
             if (!S.Manager && (item == "Тарифы" || item == "Расходы" || item == "Отчёты" || item == "История")) continue;
             if (S.User.S("role") != "owner" && (item == "Сотрудники" || item == "Настройки" || item == "Облако")) continue;
-            var m = item; var b = UI.Button(m, () => { page = m; Refresh(); }); b.Margin = new Thickness(12,0,12,5); b.HorizontalContentAlignment = HorizontalAlignment.Left; nav.Children.Add(b);
+            var b = UI.Button(item, () => { page = item; Refresh(); }); b.Margin = new Thickness(12,0,12,5); b.HorizontalContentAlignment = HorizontalAlignment.Left; nav.Children.Add(b);
         }
         var content = new DockPanel { Margin = new Thickness(28, 22, 28, 20) }; root.Children.Add(content);
         var top = new DockPanel(); DockPanel.SetDock(top, Dock.Top); content.Children.Add(top);
@@ -220,7 +218,7 @@ public partial class MainWindow : Window {
         }
         var staffButton = UI.Button("Сменить сотрудника", () => SwitchStaff());
         DockPanel.SetDock(staffButton, Dock.Right); top.Children.Add(staffButton);
-        var out0 = UI.Button("Выйти", () => { S.Audit("Выход", ""); S.User = null; if (Program.Cloud != null && Program.Cloud.AccountMode) Program.Cloud.SignOut(); LoginScreen(); }); DockPanel.SetDock(out0, Dock.Right); top.Children.Add(out0);
+        var logout = UI.Button("Выйти", () => { S.Audit("Выход", ""); S.User = null; if (Program.Cloud != null && Program.Cloud.AccountMode) Program.Cloud.SignOut(); LoginScreen(); }); DockPanel.SetDock(logout, Dock.Right); top.Children.Add(logout);
         top.Children.Add(UI.Text(S.Setting("club", "PS Club") + "  /  " + S.User.S("name") + " · " + Role(S.User.S("role")), 16, "#ADBDD4"));
         notice = UI.Text("", 13, "#F5B95E"); DockPanel.SetDock(notice, Dock.Top); content.Children.Add(notice);
         body = new StackPanel(); content.Children.Add(new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });

@@ -65,7 +65,7 @@ public partial class MainWindow : Window {
   }
  }
 
- void NetworkControl(long place){var status=S.ConsoleSetting(place,"host","");if(status==""){NetworkSettings(place);return;}
+ void NetworkControl(long place){var host=S.ConsoleSetting(place,"host","");if(host==""){NetworkSettings(place);return;}
   var f=new Form(this,"Управление PS · LAN / Wi-Fi");f.Note(S.Db.One("SELECT name FROM places WHERE id="+place).S("name")+" · "+S.ConsoleSetting(place,"host","")+" · "+(S.ConsoleSetting(place,"transport","lan")=="lan"?"LAN":"Wi-Fi"));
   f.Note("Включение выполняется из режима покоя. Полное выключение и обесточивание не используются.");
   TextBlock result=UI.Text("Проверьте связь с приставкой.",15,"#CED7E6");f.Fields.Children.Add(result);
