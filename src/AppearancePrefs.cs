@@ -29,10 +29,10 @@ namespace ZalmeRia
         {
             try
             {
-                string marker = Path.Combine(Root, "settings.ini");
+                string settings = Path.Combine(Root, "settings.ini");
                 // With no settings file the defaults set by the caller remain.
-                if (!File.Exists(marker)) return;
-                foreach (string line in File.ReadAllLines(marker))
+                if (!File.Exists(settings)) return;
+                foreach (string line in File.ReadAllLines(settings))
                 {
                     int i = line.IndexOf('=');
                     if (i < 0) continue;
@@ -54,8 +54,8 @@ namespace ZalmeRia
             {
                 string ext = Path.GetExtension(source).ToLowerInvariant();
                 if (!new[] { ".png", ".jpg", ".jpeg", ".bmp" }.Contains(ext)) throw new Exception("Выберите изображение PNG, JPG или BMP.");
-                FileInfo source_file = new FileInfo(source);
-                if (!source_file.Exists || source_file.Length > 12 * 1024 * 1024) throw new Exception("Изображение должно быть меньше 12 МБ.");
+                FileInfo sourceFile = new FileInfo(source);
+                if (!sourceFile.Exists || sourceFile.Length > 12 * 1024 * 1024) throw new Exception("Изображение должно быть меньше 12 МБ.");
                 LoadImage(source);
                 wallpaper = Path.Combine(Root, "wallpaper" + ext);
                 // Saving the already stored wallpaper would otherwise copy a file onto itself.

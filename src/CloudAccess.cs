@@ -146,7 +146,7 @@ namespace ZalmeRia
 
         public async Task OpenBranchBeforeDatabase(string id, string email)
         {
-            Guid branchId; bool leased = false; Exception failure = null;
+            Guid branchId; bool switched = false; Exception failure = null;
             if (!Guid.TryParse(id, out branchId)) throw new Exception("Выберите филиал.");
             if (string.IsNullOrEmpty(Api.AccessToken) || string.IsNullOrEmpty(Api.RefreshToken)) throw new CloudDenied("Сначала войдите в аккаунт.");
             // Deep copy by serialising and deserialising, so later edits to State cannot change
@@ -158,7 +158,7 @@ namespace ZalmeRia
                 // The server must confirm the requested branch. Any other id stops the login
                 // before the lease is touched.
                 Dictionary<string, object> activeBranch = (Dictionary<string, object>)activated; if (Convert.ToString(activeBranch["id"]) != id) throw new CloudDenied("Сервер вернул другой филиал.");
-                leased = true;
+                switched = true;
                 State = Api.Json.Deserialize<CloudState>(Api.Json.Serialize(original));
                 // Clear the club-bound fields before leasing. Otherwise Lease would refuse the new
                 // branch as a club switch, and an old offline window or subscription could carry
@@ -176,7 +176,7 @@ namespace ZalmeRia
             // The server's active club was already switched. On failure, try to switch it back to
             // the previous club so server and local state match again. Errors from that attempt
             // are ignored so the original failure is the one reported.
-            if (failure != null && leased && !string.IsNullOrEmpty(original.ClubId)) try { await Api.Request("/rest/v1/rpc/switch_active_club", new Dictionary<string, object> { { "p_club", original.ClubId } }); } catch { }
+            if (failure != null && switched && !string.IsNullOrEmpty(original.ClubId)) try { await Api.Request("/rest/v1/rpc/switch_active_club", new Dictionary<string, object> { { "p_club", original.ClubId } }); } catch { }
             // Restore the snapshot and save it. Rethrow through ExceptionDispatchInfo so the first
             // failure keeps its stack trace.
             if (failure != null) { State = original; Api.ExpectedClubId = original.ClubId; AccountAuthenticated = false; Save(); System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw(); }

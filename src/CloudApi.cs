@@ -118,8 +118,7 @@ namespace ZalmeRia
         }
         public async System.Threading.Tasks.Task<object> Rpc(string action, object payload)
         {
-            object result = await Request("/rest/v1/rpc/ps_platform", new { p_action = action, p_payload = payload });
-            return result;
+            return await Request("/rest/v1/rpc/ps_platform", new { p_action = action, p_payload = payload });
         }
         private void Session(object value)
         {

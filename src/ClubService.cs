@@ -239,7 +239,7 @@ namespace ZalmeRia{
   /// <summary>
   /// A line already on a sale cannot be removed, and neither can one whose session is paid.
   /// </summary>
-  public void RemoveLine(long id,string reason){Auth();Required(reason);var line=Db.One("SELECT * FROM lines WHERE id="+id+" AND sale_id IS NULL");var cloudSession=Session(line.N("session_id"));if(cloudSession.S("payment_status")=="paid")throw new Exception("Оплаченный чек изменять нельзя.");
+  public void RemoveLine(long id,string reason){Auth();Required(reason);var line=Db.One("SELECT * FROM lines WHERE id="+id+" AND sale_id IS NULL");var session=Session(line.N("session_id"));if(session.S("payment_status")=="paid")throw new Exception("Оплаченный чек изменять нельзя.");
    if(Sync!=null){Sync.RemoveItem(line.N("session_id"),id,reason);return;}
    // Re-read inside the transaction. Tracked quantity is returned to stock before the line is
    // deleted.

@@ -23,8 +23,8 @@ namespace ZalmeRia
             // Private ranges only: 10/8, 172.16/12 and 192.168/16. Loopback and public addresses
             // fail here, and a last octet of 0 or 255 is rejected as a network or broadcast
             // address.
-            bool p = a[0] == 10 || (a[0] == 172 && a[1] >= 16 && a[1] <= 31) || (a[0] == 192 && a[1] == 168);
-            if (!p || a[3] == 0 || a[3] == 255) throw new Exception("Нужен адрес PS в локальной сети, например 192.168.1.50.");
+            bool privateRange = a[0] == 10 || (a[0] == 172 && a[1] >= 16 && a[1] <= 31) || (a[0] == 192 && a[1] == 168);
+            if (!privateRange || a[3] == 0 || a[3] == 255) throw new Exception("Нужен адрес PS в локальной сети, например 192.168.1.50.");
             return ip.ToString();
         }
 
@@ -56,11 +56,10 @@ namespace ZalmeRia
                 throw new Exception("Установите модуль LAN/Wi-Fi через setup-console.ps1 и укажите python.exe.");
             string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "console-network", "ps_console.py");
             if (!File.Exists(script)) throw new Exception("В папке программы отсутствует console-network/ps_console.py. Распакуйте весь архив.");
-            ProcessStartInfo i = new ProcessStartInfo(python, Arg(script) + " " + command + " " + host + " --user " + Arg(profile ?? "")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            ProcessStartInfo b = i;
+            ProcessStartInfo start = new ProcessStartInfo(python, Arg(script) + " " + command + " " + host + " --user " + Arg(profile ?? "")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             // Makes the script write UTF-8 so Cyrillic messages survive the redirected output.
-            b.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
-            using (Process p = Process.Start(b))
+            start.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8";
+            using (Process p = Process.Start(start))
             {
                 // Both streams are drained asynchronously before waiting; a full, unread pipe
                 // could block the script and make WaitForExit time out.

@@ -22,14 +22,14 @@ public sealed class CustomerStore {
    var links=await Read("customer_visits","id,session_id","&customer_id=eq."+Guid.Parse(customer));
    // Session ids are sent in groups of 50 so the in.(...) filter keeps the query string bounded;
    // for 120 links that is three groups of 50, 50 and 20.
-   var ids=new List<Row>();foreach(var group in links.Select((x,i)=>new{r=x,i}).GroupBy(x=>x.i/50)){var value=string.Join(",",group.Select(x=>Guid.Parse(x.r.S("session_id")).ToString()));
+   var owed=new List<Row>();foreach(var group in links.Select((x,i)=>new{r=x,i}).GroupBy(x=>x.i/50)){var value=string.Join(",",group.Select(x=>Guid.Parse(x.r.S("session_id")).ToString()));
     // Only ended sessions not marked paid count, and only active or closed ones.
     var earned=await Read("sessions","id,started_at,ended_at,status,payment_status,session_type,total,play_amount,booking_credit,discount_amount","&id=in.("+value+")&ended_at=not.is.null&payment_status=neq.paid&status=in.(active,closed)");
     var paid=await Read("payments","id,session_id,amount,status","&session_id=in.("+value+")&status=eq.paid");
     // Due is total minus booking credit minus paid payments, floored at zero: total 500, credit
     // 100, paid 150 gives due 250. Rows with zero due are dropped.
-    foreach(var r in earned){decimal paidTotal=paid.Where(p=>p.S("session_id")==r.S("id")).Sum(p=>Amount(p,"amount"));r["due"]=Math.Max(0,Amount(r,"total")-Amount(r,"booking_credit")-paidTotal).ToString(CultureInfo.InvariantCulture);if(Amount(r,"due")>0)ids.Add(r);}}
-   return ids.OrderByDescending(r=>r.S("started_at")).ToList();}
+    foreach(var r in earned){decimal paidTotal=paid.Where(p=>p.S("session_id")==r.S("id")).Sum(p=>Amount(p,"amount"));r["due"]=Math.Max(0,Amount(r,"total")-Amount(r,"booking_credit")-paidTotal).ToString(CultureInfo.InvariantCulture);if(Amount(r,"due")>0)owed.Add(r);}}
+   return owed.OrderByDescending(r=>r.S("started_at")).ToList();}
  public async Task BenefitCommand(bool pass,string action,Dictionary<string,object> payload){await Guard();if(cloud==null)throw new Exception("Для бонусов и абонементов нужен вход в аккаунт клуба.");
   if((pass&&action!="sell"&&action!="pay")||(!pass&&action!="award"&&action!="pay"))throw new Exception("Неизвестная операция.");
   // The operation id is removed before hashing so a retried call with the same payload yields the
@@ -104,7 +104,7 @@ public sealed class CustomerStore {
  /// Batches are read as a single page of 50 newest rows; recipes and products page by 200 until a
  /// short page.
  /// </summary>
- public async Task<List<Dictionary<string,object>>> KitchenRows(string table){if(!Online)throw new Exception("Для кухни войдите в аккаунт клуба и подключитесь к интернету.");if(!new[]{"kitchen_recipes","kitchen_batches","products"}.Contains(table))throw new ArgumentException("table");await Guard();var rows=new List<Dictionary<string,object>>();for(int offset=0;;offset+=(table=="kitchen_batches"?50:200)){var page=await cloud.Api.Request("/rest/v1/"+table+"?select=*&club_id=eq."+Guid.Parse(club)+"&order="+(table=="kitchen_batches"?"created_at.desc":"id")+"&limit="+(table=="kitchen_batches"?50:200)+"&offset="+offset,(object)null,HttpMethod.Get,null);var values=(object[])page;foreach(Dictionary<string,object> value in values)rows.Add(value);if(table=="kitchen_batches"||values.Length<200)break;}return rows;}
+ public async Task<List<Dictionary<string,object>>> KitchenRows(string table){if(!Online)throw new Exception("Для кухни войдите в аккаунт клуба и подключитесь к интернету.");if(!new[]{"kitchen_recipes","kitchen_batches","products"}.Contains(table))throw new ArgumentException("table");await Guard();var rows=new List<Dictionary<string,object>>();for(int offset=0;;offset+=(table=="kitchen_batches"?50:200)){var page=await cloud.Api.Request("/rest/v1/"+table+"?select=*&club_id=eq."+Guid.Parse(club)+"&order="+(table=="kitchen_batches"?"created_at.desc":"id")+"&limit="+(table=="kitchen_batches"?50:200)+"&offset="+offset,null,HttpMethod.Get,null);var values=(object[])page;foreach(Dictionary<string,object> value in values)rows.Add(value);if(table=="kitchen_batches"||values.Length<200)break;}return rows;}
  public async Task KitchenCommand(string action,Dictionary<string,object>payload){await Guard();if(!Online)throw new Exception("Для кухни нужен интернет.");if(action!="save"&&action!="prepare")throw new ArgumentException("action");var body=new Dictionary<string,object>(payload);body.Remove("operation_id");string key=null;
   // Only "prepare" gets a stable operation id; "save" is sent without one.
   if(action=="prepare"){var serialized=cloud.Api.Json.Serialize(body);string hash;using(var sha=SHA256.Create())hash=Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(serialized)));key="kitchen-operation:"+club+":"+hash;var saved=service.Db.Query("SELECT value FROM settings WHERE key="+Database.Q(key));string operation=saved.Count>0?saved[0].S("value"):Guid.NewGuid().ToString();service.Db.Run("INSERT OR IGNORE INTO settings(key,value) VALUES("+Database.Q(key)+","+Database.Q(operation)+")");body["operation_id"]=operation;}

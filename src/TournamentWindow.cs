@@ -94,7 +94,7 @@ namespace ZalmeRia
                 {
                     content.Children.Add(UI.Button("Добавить участника", () => AddEntry(), false));
                     foreach (var entry in entries)
-                    { var e = entry; content.Children.Add(UI.Button("Убрать: " + e.S("name"), async () => { if (MessageBox.Show(this, "Убрать участника «" + e.S("name") + "»?", "Участник", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return; var body = Payload(); body["entry_id"] = e.S("id"); await Command("remove_entry", body); }, false)); }
+                    { content.Children.Add(UI.Button("Убрать: " + entry.S("name"), async () => { if (MessageBox.Show(this, "Убрать участника «" + entry.S("name") + "»?", "Участник", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return; var body = Payload(); body["entry_id"] = entry.S("id"); await Command("remove_entry", body); }, false)); }
                     content.Children.Add(UI.Text("Пары формируются по порядку регистрации. После старта состав и результаты нельзя редактировать.", 14, "#CED7E6"));
                     var start = UI.Button("Сформировать сетку и начать", async () => { if (MessageBox.Show(this, "Закрыть регистрацию и начать турнир?", "Начало турнира", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return; await Command("start_tournament", Payload()); }, true);
                     // A bracket needs at least two entries to start.
@@ -111,10 +111,9 @@ namespace ZalmeRia
                     content.Children.Add(UI.Text("Раунд " + group.Key, 21, "#FFFFFF"));
                     foreach (var match in group)
                     {
-                        var m = match;
-                        content.Children.Add(UI.Text(Player(m.S("player1")) + " — " + Player(m.S("player2")), 17, "#FFFFFF"));
-                        if (m.S("winner") != "") content.Children.Add(UI.Text("Победитель: " + Player(m.S("winner")) + " · " + m.S("score"), 14, "#CED7E6"));
-                        else if (current.S("status") == "running" && m.S("player1") != "" && m.S("player2") != "") content.Children.Add(UI.Button("Записать результат", () => Result(m), false));
+                        content.Children.Add(UI.Text(Player(match.S("player1")) + " — " + Player(match.S("player2")), 17, "#FFFFFF"));
+                        if (match.S("winner") != "") content.Children.Add(UI.Text("Победитель: " + Player(match.S("winner")) + " · " + match.S("score"), 14, "#CED7E6"));
+                        else if (current.S("status") == "running" && match.S("player1") != "" && match.S("player2") != "") content.Children.Add(UI.Button("Записать результат", () => Result(match), false));
                     }
                 }
                 status.Text = "Данные обновлены.";
