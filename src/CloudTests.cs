@@ -27,13 +27,9 @@ namespace ZalmeRia {
             FakeHandler handler = new FakeHandler();
             CloudApi api = new CloudApi(handler);
             string club = Guid.NewGuid().ToString(); Func<string,string> ok = id => api.Json.Serialize(new { club_id=id, club_name="Test isolated club", server_time=DateTime.UtcNow.ToString("o"), offline_until=DateTime.UtcNow.AddHours(72).ToString("o") });
-            Action first=null, expiredRefresh=null, revoked=null, movedClub=null, notMigrated=null, missingMigration=null;
             using (CloudAccess cloud = new CloudAccess(data, api)) {
                 Reject(() => cloud.Require(), "Fresh installation cannot run without activation", log);
-                if (first == null) {
-                    first = new Action(() => cloud.Activate("PS-B5F3").GetAwaiter().GetResult());
-                }
-                Reject(first, "Registration code is rejected before sending to server", log);
+                Reject(() => cloud.Activate("PS-B5F3").GetAwaiter().GetResult(), "Registration code is rejected before sending to server", log);
                 Check(handler.LastBody==null, "Invalid activation makes no network request", log);
                 Reject(() => CloudAccess.ActivationCode(null), "Empty activation rejected", log);
                 Reject(() => CloudAccess.ActivationCode(new string('a',63)), "Truncated activation rejected", log);
@@ -52,10 +48,7 @@ namespace ZalmeRia {
                 // Moves the lease end one second into the past, so the next refresh has no server
                 // and no valid lease.
                 cloud.State.OfflineUntil=DateTime.UtcNow.AddSeconds(-1);
-                if (expiredRefresh == null) {
-                    expiredRefresh = new Action(() => cloud.Refresh().GetAwaiter().GetResult());
-                }
-                Reject(expiredRefresh, "Expired offline lease cannot be extended without server", log);
+                Reject(() => cloud.Refresh().GetAwaiter().GetResult(), "Expired offline lease cannot be extended without server", log);
                 // Brings the server back and refreshes, so the rollback check below starts from a
                 // fresh lease.
                 handler.Offline=false; handler.Reply=ok(club); cloud.Refresh().GetAwaiter().GetResult();
@@ -66,27 +59,18 @@ namespace ZalmeRia {
                 // a working state.
                 cloud.Refresh().GetAwaiter().GetResult();
                 handler.Code=403;
-                if (revoked == null) {
-                    revoked = new Action(() => cloud.Refresh().GetAwaiter().GetResult());
-                }
                 // Code 403 with the network up must surface as a failure, not as the offline path
-                // used at line 45.
-                Reject(revoked, "Explicit server denial never falls back to offline", log);
+                // of the network outage check.
+                Reject(() => cloud.Refresh().GetAwaiter().GetResult(), "Explicit server denial never falls back to offline", log);
                 Check(cloud.State.Revoked, "Server denial is persisted", log);
                 handler.Offline=true;
-                if (movedClub == null) {
-                    movedClub = new Action(() => cloud.Refresh().GetAwaiter().GetResult());
-                }
                 // Revoked stays set, so losing the network afterward must not reopen access.
-                Reject(movedClub, "Going offline after revocation cannot reopen access", log);
+                Reject(() => cloud.Refresh().GetAwaiter().GetResult(), "Going offline after revocation cannot reopen access", log);
                 handler.Code=200; handler.Offline=false; handler.Reply=ok(club); cloud.Refresh().GetAwaiter().GetResult();
                 Check(!cloud.State.Revoked, "Server can re-enable the original device", log);
                 // Same success shape as before, but with a different club id.
                 handler.Reply=ok(Guid.NewGuid().ToString());
-                if (notMigrated == null) {
-                    notMigrated = new Action(() => cloud.Refresh().GetAwaiter().GetResult());
-                }
-                Reject(notMigrated, "An existing installation cannot switch to another club", log);
+                Reject(() => cloud.Refresh().GetAwaiter().GetResult(), "An existing installation cannot switch to another club", log);
                 Check(cloud.State.ClubId==club, "Rejected club switch preserves binding", log);
                 handler.Reply = ok(club); cloud.Refresh().GetAwaiter().GetResult();
                 using (Database db=new Database(Path.Combine(data,"test.sqlite"))) {
@@ -97,11 +81,8 @@ namespace ZalmeRia {
                 // 150 zero bytes are valid Base64 but cannot be an SQLite file.
                 Reject(() => CloudAccess.DecodeBackup(new Dictionary<string,object>{{"data", Convert.ToBase64String(new byte[150])}}), "Non-SQLite cloud payload rejected", log);
                 handler.Code=404;
-                if (missingMigration == null) {
-                    missingMigration = new Action(() => cloud.Refresh().GetAwaiter().GetResult());
-                }
                 // Code 404 from the server must fail the refresh instead of counting as connected.
-                Reject(missingMigration, "Missing migration is not reported as successful connection", log);
+                Reject(() => cloud.Refresh().GetAwaiter().GetResult(), "Missing migration is not reported as successful connection", log);
             }
         }
 
@@ -111,14 +92,13 @@ namespace ZalmeRia {
             string club=Guid.NewGuid().ToString(), uid=Guid.NewGuid().ToString(); string role="owner"; bool authorized=false; int refreshes=0;
             handler.Respond=request=>{
                 // Auth endpoints always return the same token pair. Only a query carrying
-                // refresh_token counts as a refresh, which line 114 checks equals exactly one.
+                // refresh_token counts as a refresh, which the expired-token check requires exactly once.
                 if (request.RequestUri.AbsolutePath.Contains("/auth/")) { if (request.RequestUri.Query.Contains("refresh_token")) refreshes++; return api.Json.Serialize(new { access_token="test-access", refresh_token="test-refresh-rotated", expires_in=3600 }); }
                 // Recomputed on every non-auth request, so it reflects the most recent club call
                 // only.
                 authorized=request.Headers.Authorization!=null && request.Headers.Authorization.Parameter=="test-access";
                 return api.Json.Serialize(new { club_id=club, club_name="Account Test", user_id=uid, user_name="Owner", role=role, server_time=DateTime.UtcNow.ToString("o"), offline_until=DateTime.UtcNow.AddHours(72).ToString("o") });
             };
-            Action revoked=null;
             CloudAccess cloud=new CloudAccess(data,api);
             try {
                 cloud.SignIn("owner@example.test","not-a-real-password").GetAwaiter().GetResult();
@@ -149,10 +129,7 @@ namespace ZalmeRia {
                 Check(offlineSync && cloud.AccountAuthenticated, "Offline start-up sync fails as a network error within the lease", log);
                 // Code 401 is the account-login form of denial and must also persist Revoked.
                 handler.Offline=false; handler.Code=401;
-                if (revoked == null) {
-                    revoked = new Action(() => cloud.Refresh().GetAwaiter().GetResult());
-                }
-                Reject(revoked, "Denied account does not fall back to offline", log);
+                Reject(() => cloud.Refresh().GetAwaiter().GetResult(), "Denied account does not fall back to offline", log);
                 Check(cloud.State.Revoked, "Revocation persists for account login", log);
                 // Signing in again after the revocation test gives SignOut a live session to
                 // clear.
@@ -172,8 +149,8 @@ namespace ZalmeRia {
             public Func<HttpRequestMessage,string> Respond;
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation){
                 // Reads the body before the offline check, so LastBody records every attempted
-                // request even when the fake then fails. Line 34 relies on this: a null LastBody
-                // means nothing was sent.
+                // request even when the fake then fails. The invalid-activation check relies on
+                // this: a null LastBody means nothing was sent.
                 LastBody=await request.Content.ReadAsStringAsync();
                 if(Offline) throw new HttpRequestException("Test offline");
                 // Code is cast directly to the status, so tests can set any number, including

@@ -19,7 +19,7 @@ namespace ZalmeRia {
      store.Archive(id,true).GetAwaiter().GetResult(); failed=false; try{store.Link(id,visit).GetAwaiter().GetResult();}catch{failed=true;} Expect(failed && store.History(id).GetAwaiter().GetResult().Count==1,"Archive preserves history and blocks new links");
      store.Archive(id,false).GetAwaiter().GetResult(); Expect(!CustomerStore.Archived(store.List().GetAwaiter().GetResult().Find(r=>r.S("id")==id)),"Customer restored from archive");
      // A second SQLite file with its own setup must see none of the first branch's customers.
-     using(var other2=new Database(Path.Combine(path,"other.sqlite"))){var s=new ClubService(other2);s.Setup("Owner","owner","Test-pass1","Other","T");Expect(new CustomerStore(s,null).List().GetAwaiter().GetResult().Count==0,"Local branch databases are isolated");}
+     using(var otherDb=new Database(Path.Combine(path,"other.sqlite"))){var s=new ClubService(otherDb);s.Setup("Owner","owner","Test-pass1","Other","T");Expect(new CustomerStore(s,null).List().GetAwaiter().GetResult().Count==0,"Local branch databases are isolated");}
      // The role is changed on the same signed-in user, and the cashier role must be refused the
      // directory even through the existing store.
      service.User["role"]="cashier"; failed=false; try{store.List().GetAwaiter().GetResult();}catch{failed=true;} Expect(failed,"Cashier cannot read customer directory");

@@ -91,7 +91,6 @@ namespace ZalmeRia
             // Turning standby off after the job is queued checks that processing cancels it rather
             // than sending it.
             service.SetSleepSettings(1, false, "finish", 0, "http://127.0.0.1:9999/standby");
-            sent = 0;
             service.ProcessSleepJobs((url, key) => { sent++; return true; });
             Check(sent == 0 && db.Num("SELECT count(*) FROM console_jobs WHERE status='cancelled'")==1,
                 "Disabling automatic standby cancels queued command", log);

@@ -68,7 +68,7 @@ namespace ZalmeRia {
                     // handler without a real sign-in.
                     cloud.State.RefreshToken = "fixture"; cloud.Api.AccessToken = "fixture"; cloud.Api.TokenExpires = DateTime.UtcNow.AddHours(1);
                     CloudSync sync = new CloudSync(db, cloud);
-                    string box = Guid.NewGuid().ToString(), place = Guid.NewGuid().ToString(), tariff = Guid.NewGuid().ToString(), product = Guid.NewGuid().ToString(), line = Guid.NewGuid().ToString(), action = Guid.NewGuid().ToString();
+                    string cloudSession = Guid.NewGuid().ToString(), place = Guid.NewGuid().ToString(), tariff = Guid.NewGuid().ToString(), product = Guid.NewGuid().ToString(), line = Guid.NewGuid().ToString(), action = Guid.NewGuid().ToString();
                     // Local rows are linked to the random cloud ids so the snapshot rows below
                     // resolve to place 2, tariff 1 and product 1.
                     db.Run("UPDATE places SET cloud_id=" + Database.Q(place) + " WHERE id=2"); db.Run("UPDATE tariffs SET cloud_id=" + Database.Q(tariff) + " WHERE id=1"); db.Run("UPDATE products SET cloud_id=" + Database.Q(product) + " WHERE id=1");
@@ -76,15 +76,15 @@ namespace ZalmeRia {
                     // The object goes through serialize and deserialize so the snapshot has the
                     // same dictionary and list shape as a parsed server reply.
                     Res data = js.Deserialize<Res>(js.Serialize(new {
-                        sessions = new[] { new { id = box, cabin_id = place, tariff_id = tariff, started_at = DateTime.UtcNow.AddHours(-1).ToString("o"), ended_at = DateTime.UtcNow.ToString("o"), session_type = "closed", status = "open", payment_status = "paid", seconds = 1000, play_amount = 1500, total = 2500, receipt_number = 1046 } },
-                        session_items = new[] { new { id = line, session_id = box, product_id = product, item_type = "product", name_snapshot = "Original tea", quantity = 1.5m, unit_price = 1000, total_price = 1500 } },
-                        payments = new[] { new { session_id = box, method_name = "cash", status = "paid", amount = 2500 } },
+                        sessions = new[] { new { id = cloudSession, cabin_id = place, tariff_id = tariff, started_at = DateTime.UtcNow.AddHours(-1).ToString("o"), ended_at = DateTime.UtcNow.ToString("o"), session_type = "closed", status = "open", payment_status = "paid", seconds = 1000, play_amount = 1500, total = 2500, receipt_number = 1046 } },
+                        session_items = new[] { new { id = line, session_id = cloudSession, product_id = product, item_type = "product", name_snapshot = "Original tea", quantity = 1.5m, unit_price = 1000, total_price = 1500 } },
+                        payments = new[] { new { session_id = cloudSession, method_name = "cash", status = "paid", amount = 2500 } },
                         audit_logs = new[] { new { id = action, action = "session_item_removed", actor_name = "Cashier", created_at = DateTime.UtcNow.ToString("o"), metadata = new { name = "Original tea", quantity = 1.5m, reason = "Mistake" } } }
                     }));
                     // The snapshot is applied twice on purpose; the count checks below require
                     // exactly one payment and one audit row.
                     sync.ApplySnapshot(data); sync.ApplySnapshot(data);
-                    long cloudSale = db.Num("SELECT id FROM sales WHERE session_id=(SELECT id FROM sessions WHERE cloud_id=" + Database.Q(box) + ")");
+                    long cloudSale = db.Num("SELECT id FROM sales WHERE session_id=(SELECT id FROM sessions WHERE cloud_id=" + Database.Q(cloudSession) + ")");
                     string imported = s.ReceiptText(cloudSale);
                     // The expected "1,5" shows the quantity is written with a comma as the decimal
                     // separator.
@@ -98,13 +98,13 @@ namespace ZalmeRia {
                     server.Reject = false; s.Stock(1, 200, "Поставка");
                     Check(server.LastFunction.EndsWith("/inventory_adjust") && server.LastBody.Contains("\"p_quantity\":200") && server.LastBody.Contains("p_operation_id"), "Stock quantity 200 uses protected idempotent server RPC", log);
                     sync.CompleteCleaning(2); Check(server.LastFunction.EndsWith("/complete_place_cleaning") && server.LastBody.Contains(place), "Cleaning uses scoped server RPC", log);
-                    long imported0 = db.Num("SELECT id FROM lines WHERE cloud_id=" + Database.Q(line)), localSession = db.Num("SELECT id FROM sessions WHERE cloud_id=" + Database.Q(box));
+                    long importedLine = db.Num("SELECT id FROM lines WHERE cloud_id=" + Database.Q(line)), localSession = db.Num("SELECT id FROM sessions WHERE cloud_id=" + Database.Q(cloudSession));
                     // The items are cleared from the snapshot before the correction so that the
                     // resync after it drops the cached line.
-                    data["session_items"] = new object[0]; sync.RemoveItem(localSession, imported0, "Mistake");
+                    data["session_items"] = new object[0]; sync.RemoveItem(localSession, importedLine, "Mistake");
                     Check(server.LastFunction.EndsWith("/correct_session_item") && server.LastBody.Contains(line) && db.Num("SELECT count(*) FROM lines WHERE sale_id=" + cloudSale) == 0, "Cloud correction uses server item ID and removes stale cached items", log);
                     ((Res)((System.Collections.IList)data["sessions"])[0])["status"] = "awaiting_payment"; ((Res)((System.Collections.IList)data["sessions"])[0])["payment_status"] = "pending"; sync.ApplySnapshot(data);
-                    Check(db.One("SELECT status FROM sessions WHERE cloud_id=" + Database.Q(box)).S("status") == "open", "Awaiting payment still occupies the place in EXE", log);
+                    Check(db.One("SELECT status FROM sessions WHERE cloud_id=" + Database.Q(cloudSession)).S("status") == "open", "Awaiting payment still occupies the place in EXE", log);
                 }
             }
         }

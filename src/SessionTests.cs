@@ -73,7 +73,7 @@ namespace ZalmeRia {
             }
             // On reopen the schema version must still be 2, so repeating the upgrade does not
             // change it.
-            using(Database db=new Database(path)){ClubService s=new ClubService(db);s.Login("owner","password123");var s2=s.Session(id);Check(s2.N("paused")==1&&ClubService.Elapsed(s2,ClubService.Now+500)==ClubService.Elapsed(s2,ClubService.Now),"Paused open session restores after restart",log);Check(db.Num("PRAGMA user_version")==2,"Schema upgrade idempotent",log);}
+            using(Database db=new Database(path)){ClubService s=new ClubService(db);s.Login("owner","password123");var restored=s.Session(id);Check(restored.N("paused")==1&&ClubService.Elapsed(restored,ClubService.Now+500)==ClubService.Elapsed(restored,ClubService.Now),"Paused open session restores after restart",log);Check(db.Num("PRAGMA user_version")==2,"Schema upgrade idempotent",log);}
         }
     }
 }
