@@ -35,7 +35,7 @@ namespace ZalmeRia {
   /// Only active, non-service products can be picked; a stored id outside that list leaves the box
   /// unselected, so saving fails until a product is chosen again.
   /// </summary>
-  ComboBox Choice(string selected){var box=new ComboBox{DisplayMemberPath="Value",SelectedValuePath="Key",ItemsSource=products.Where(p=>Active(p,"is_active")&&!Active(p,"is_service")).Select(p=>new KeyValuePair<string,string>(V(p,"id"),Product(V(p,"id")))).ToList()};box.SelectedValue=selected;return box;}
+  ComboBox ProductChoice(string selected){var box=new ComboBox{DisplayMemberPath="Value",SelectedValuePath="Key",ItemsSource=products.Where(p=>Active(p,"is_active")&&!Active(p,"is_service")).Select(p=>new KeyValuePair<string,string>(V(p,"id"),Product(V(p,"id")))).ToList()};box.SelectedValue=selected;return box;}
   /// <summary>
   /// The payload is built once per attempt and reused on retry, so the retried request carries the
   /// same body as the one that may already have reached the server.
@@ -52,9 +52,9 @@ namespace ZalmeRia {
    // Portions are limited to whole numbers from 1 to 10000.
    Save(f,"prepare",()=>{int q;if(!int.TryParse(portions.Text,out q)||q<1||q>10000)throw new Exception("Введите целое количество от 1 до 10000.");return new Dictionary<string,object>{{"recipe_id",V(r,"id")},{"portions",q}};});}
   void Edit(Dictionary<string,object> r){var f=new Form(this,"Рецепт");f.Height=760;var name=f.Input("Название",r==null?"":V(r,"name"));f.Note("Готовый товар и ингредиенты заранее создаются в каталоге. Количество — в складской единице ингредиента; автоматического пересчёта граммов в килограммы нет.");
-   var output=Choice(r==null?"":V(r,"product_id"));f.Fields.Children.Add(UI.Text("Готовый товар",14,"#FFFFFF"));f.Fields.Children.Add(output);var active=new CheckBox{Content="Рецепт включён",IsChecked=r==null||Active(r,"active")};f.Fields.Children.Add(active);
+   var output=ProductChoice(r==null?"":V(r,"product_id"));f.Fields.Children.Add(UI.Text("Готовый товар",14,"#FFFFFF"));f.Fields.Children.Add(output);var active=new CheckBox{Content="Рецепт включён",IsChecked=r==null||Active(r,"active")};f.Fields.Children.Add(active);
    // Ingredient rows are capped at 30; further clicks on add are ignored.
-   var rows=new List<Tuple<ComboBox,TextBox,StackPanel>>();var parts=new StackPanel();f.Fields.Children.Add(parts);Action<string,string> add=(id,qty)=>{if(rows.Count>=30)return;var box=new StackPanel();var product=Choice(id);var q=new TextBox{Text=qty};
+   var rows=new List<Tuple<ComboBox,TextBox,StackPanel>>();var parts=new StackPanel();f.Fields.Children.Add(parts);Action<string,string> add=(id,qty)=>{if(rows.Count>=30)return;var box=new StackPanel();var product=ProductChoice(id);var q=new TextBox{Text=qty};
     box.Children.Add(UI.Text("Ингредиент и количество на одну единицу",14,"#CED7E6"));box.Children.Add(product);box.Children.Add(q);var row=Tuple.Create(product,q,box);rows.Add(row);box.Children.Add(UI.Button("Убрать ингредиент",()=>{rows.Remove(row);parts.Children.Remove(box);},false));parts.Children.Add(box);};
    if(r==null)add("","1");else foreach(Dictionary<string,object> i in (object[])r["ingredients"])add(V(i,"product_id"),V(i,"quantity"));
    // A new recipe gets its id once, when the form opens, so repeated confirmations of the same

@@ -35,9 +35,8 @@ namespace ZalmeRia
             var path = Path.Combine(folder, "club.sqlite");
             try
             {
-                Database db;
                 long sid;
-                using (db = new Database(path))
+                using (var db = new Database(path))
                 {
                     // local_day must agree with the Windows local date, or daily reports would
                     // split at the UTC boundary.

@@ -36,8 +36,8 @@ namespace ZalmeRia
    s.ChangeSessionTariff(session,2);
    // Backdating the start by 1800 seconds gives half an hour at the VIP rate of 300000 per hour,
    // which is 150000.
-   var future=ClubService.Now;db.Run("UPDATE sessions SET started="+(future-1800)+" WHERE id="+session);
-   Check(ClubService.PlayAmount(s.Session(session),future)==150000,"Explicit tariff change recalculates open session",log);
+   var later=ClubService.Now;db.Run("UPDATE sessions SET started="+(later-1800)+" WHERE id="+session);
+   Check(ClubService.PlayAmount(s.Session(session),later)==150000,"Explicit tariff change recalculates open session",log);
    s.Finish(session);s.Checkout(session,0,0,0,"",1,s.Session(session).N("amount"),0,0,false);
    bool blocked=false;
    // Starting a game from inside the adapter callback checks that the place stays locked while the
