@@ -12,7 +12,7 @@ public partial class MainWindow
     // The stock count form that CountWindow opens and RunStockCount fills.
     Form countForm; StackPanel countPanel; TextBlock countMessage; string countClub; bool countBusy;
 
-    // Остатки: current, history, start, count, confirm.
+    // Stock count actions: read, history, start, count, confirm.
     async Task RunStockCount(string action, string sheet, string item, decimal? amount, string seen)
     {
         // A second call while one is in flight is dropped, not queued, so rapid clicks send one
