@@ -36,7 +36,7 @@ namespace ZalmeRia {
    }
   }
   sealed class PasswordChange {
-   public Form f;
+   public Form form;
    public PasswordBox current;
    public PasswordBox next;
    public PasswordBox confirm;
@@ -46,7 +46,7 @@ namespace ZalmeRia {
    public async void Save() {
     if(busy)return;
     busy=true;
-    f.Fields.IsEnabled=false;
+    form.Fields.IsEnabled=false;
     status.Text="Проверяем и сохраняем…";
     try {
      try {
@@ -60,18 +60,18 @@ namespace ZalmeRia {
       next.Clear();
       confirm.Clear();
       busy=false;
-      f.Close();
+      form.Close();
       MessageBox.Show(owner,"Пароль изменён.","PS Club Manager");
      } catch(Exception ex) {
       status.Text=ex is HttpRequestException||ex is TaskCanceledException?"Нет связи с сервером. Проверьте интернет и повторите.":ex.Message;
      }
     } finally {
      busy=false;
-     f.Fields.IsEnabled=true;
+     form.Fields.IsEnabled=true;
     }
    }
    public void Cancel() {
-    f.Close();
+    form.Close();
    }
    public void OnClosing(object sender,CancelEventArgs e) {
     if(busy)e.Cancel=true;
